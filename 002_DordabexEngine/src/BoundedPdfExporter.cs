@@ -113,7 +113,7 @@ public static class BoundedPdfExporter
                         foreach (var page in document.Pages)
                         {
                             token.ThrowIfCancellationRequested();
-                            merged.AddPage(page, PdfSharpCore.Pdf.AnnotationCopyingType.DoNothing);
+                            merged.AddPage(page, PdfSharpCore.Pdf.AnnotationCopyingType.DoNotCopy);
                         }
                     }
                     finally

@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using Dordabex.Core;
+using Dordabex.Scanning;
 using NAPS2.Images;
 using NAPS2.Images.Gdi;
 using NAPS2.Scan;
@@ -106,11 +107,11 @@ internal class Program
             }
             Directory.CreateDirectory(req.Cache);
             var captureOptions = new ScanOptions { Driver = Driver.Twain, TwainOptions = new TwainOptions { Dsm = dsm }, Device = new ScanDevice(Driver.Twain, deviceName, deviceName) };
-            // A preview always scans the flatbed. Any source other than Flatbed or Feeder becomes
-            // Duplex.
+            // A preview always scans the flatbed. Both feeder sources scan one side; only
+            // AutomaticDuplex scans both.
             captureOptions.PaperSource = req.Preview
                 ? PaperSource.Flatbed
-                : settings.Source switch { ScanSource.Flatbed => PaperSource.Flatbed, ScanSource.Feeder => PaperSource.Feeder, _ => PaperSource.Duplex };
+                : settings.Source switch { ScanSource.Flatbed => PaperSource.Flatbed, ScanSource.Feeder or ScanSource.AutomaticFeeder => PaperSource.Feeder, _ => PaperSource.Duplex };
             // Any colour setting other than Color or Gray becomes black and white.
             captureOptions.BitDepth = settings.Color switch { ScanColor.Color => BitDepth.Color, ScanColor.Gray => BitDepth.Grayscale, _ => BitDepth.BlackAndWhite };
             // A preview is capped at 100 dpi: 300 becomes 100, and 75 stays 75.
