@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
     private async System.Threading.Tasks.Task PrintPages(string[] paths, string name, short count, bool wide, PrintScale scale, System.Threading.CancellationToken ct) =>
         await System.Threading.Tasks.Task.Run(() => WindowsPrinting.Print(paths, name, count, wide, ct, scale), ct);
 
-    private async System.Threading.Tasks.Task<CaptureCleanup> Save(Guid[] ids, string target, ExportSettings settings, bool overwrite, bool? cleanupChoice, Window dialog, System.Threading.CancellationToken ct)
+    private async System.Threading.Tasks.Task<CaptureCleanup> Save(Guid[] ids, string target, ScanSettings settings, bool overwrite, bool? cleanupChoice, Window dialog, System.Threading.CancellationToken ct)
     {
         // Raster formats hold one image, so only PDF and TIFF accept more than one page.
         if (settings.Format is not (ExportFormat.Pdf or ExportFormat.Tiff) && ids.Length != 1)
@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
         return cleanup;
     }
 
-    private async System.Threading.Tasks.Task SaveSeparateFiles(Guid[] ids, System.Collections.Generic.IReadOnlyList<string> targets, ExportSettings settings, Window dialog, System.Threading.CancellationToken ct)
+    private async System.Threading.Tasks.Task SaveSeparateFiles(Guid[] ids, System.Collections.Generic.IReadOnlyList<string> targets, ScanSettings settings, Window dialog, System.Threading.CancellationToken ct)
     {
         for (int i = 0; i < ids.Length; i++)
         {
@@ -108,26 +108,27 @@ public sealed partial class MainWindow : Window
                 pages.SelectedItems!.Add(page);
         else if (document.Pages.FirstOrDefault(p => p.Id == id) is { } selectedPage)
             pages.SelectedItem = selectedPage;
-        Title = "Листовод.Сканер — " + Path.GetFileName(document.Paths.Session);
-        // CurrentIndex is zero-based. With index 0 of 3 pages, the label shows "Страница 1 из 3".
-        index.Text = document.Pages.Count == 0 ? "Нет страниц" : $"Страница {document.CurrentIndex + 1} из {document.Pages.Count}";
+        Title = "Листовод.Сканер — " + Path.GetFileName(document.DirectoryPath);
+        // The selected index is zero-based. With index 0 of 3 pages, the label shows "Страница 1 из 3".
+        index.Text = document.Pages.Count == 0 ? "Нет страниц" : $"Страница {Math.Max(0, pages.SelectedIndex) + 1} из {document.Pages.Count}";
+        UpdateDocumentActions();
     }
 
     private static string DraftName(DraftCandidate candidate)
     {
-        var area = candidate.Complete ? "Полный архив" : "Неполный архив";
+        var area = candidate.CanArchive ? "Полный архив" : "Неполный архив";
         // Times are stored as UTC and shown in the local zone using the culture's short date and
         // time pattern.
-        var time = candidate.Updated.ToLocalTime().ToString("g");
-        var status = candidate.Empty ? "пустой" : $"{candidate.Pages} стр.";
-        var read = candidate.Readable ? "" : $", {(candidate.ArchivedEmpty ? "пустой архив" : "не читается полностью")}";
+        var time = candidate.ModifiedAt.ToLocalTime().ToString("g");
+        var status = $"{candidate.Bytes / 1_048_576.0:N1} МБ";
+        var read = candidate.Reason is null ? "" : $", {candidate.Reason}";
         return $"{candidate.Name} — {area}, {status}{read}, {time}";
     }
 
     public System.Threading.Tasks.Task Recovery(string root, string? recovery, string active)
     {
         bool editing = false;
-        var dialog = new Window { Title="Сессии: «" + Settings.ApplicationName + "»", Width=760, Height=520, WindowStartupLocation=WindowStartupLocation.CenterOwner, CanResize=true };
+        var dialog = new Window { Title="Сессии: «Листовод.Сканер»", Width=760, Height=520, WindowStartupLocation=WindowStartupLocation.CenterOwner, CanResize=true };
         var feedback = new TextBlock { TextWrapping=Avalonia.Media.TextWrapping.Wrap };
         System.Func<System.Collections.Generic.IReadOnlyList<DraftCandidate>> preview = () => DraftCleanup.Preview(root, active, DateTimeOffset.UtcNow);
         var list = new ListBox { SelectionMode=SelectionMode.Multiple };
@@ -149,8 +150,8 @@ public sealed partial class MainWindow : Window
         {
             // Preview reads the disk, so it runs on the thread pool to keep the dialog responsive.
             var drafts = await System.Threading.Tasks.Task.Run(preview);
-            list.ItemsSource = drafts.Select(x=>new { Id=x.Id, Name=DraftName(x) });
-            feedback.Text = drafts.Any(x=>x.Empty)
+            list.ItemsSource = drafts.Select(x=>new { Id=x.DirectoryPath, Name=DraftName(x) });
+            feedback.Text = drafts.Any(x=>!x.CanArchive)
                 ? "Пустые документы отмечены в подсказке. Они не удаляются автоматически."
                 : "Выберите сессию и нажмите «Восстановить». Восстановление копирует архив рядом с текущим файлом, не заменяя его.";
         }

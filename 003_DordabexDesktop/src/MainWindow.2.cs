@@ -54,6 +54,7 @@ public sealed partial class MainWindow : Window
         int targetDpi = dpiCombo.SelectedIndex switch { 0 => 100, 2 => 300, _ => 200 };
         bool isHorizontal = horizontalBox.IsChecked == true, reduceToFit = shrinkBox.IsChecked == true;
         bool autoCropEnabled = autoCropBox.IsChecked == true && rbFlatbed.IsChecked == true;
+        var capture = new SheetCaptureContext { owner = this, autoCropEnabled = autoCropEnabled, isHorizontal = isHorizontal, reduceToFit = reduceToFit, targetDpi = targetDpi, marginMm = marginMm, gapMm = gapMm };
         string firstPath, secondPath;
         if (rbSelected.IsChecked == true)
         {
@@ -64,34 +65,24 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            var scanSettings = ReadSettings() with { Source = ScanSource.Flatbed, ManualDuplex = false, CaptureFullArea = true, SkipBlank = false };
+            var scanSettings = ReadSettings() with { Source = ScanSource.Flatbed, CaptureFullArea = true, SkipBlank = false };
             scanSettings.Validate();
             if (!await PrepareCapture(scanSettings)) return;
             IntPtr handle = TryGetPlatformHandle()?.Handle ?? IntPtr.Zero;
             if (!await Confirm("Сканирование первой стороны", "Положите первую сторону документа на стекло сканера и нажмите «Продолжить».")) return;
-            async Task<Guid?> ScanSide(bool first)
-            {
-                scanning = firstPage = true; ApplyControls();
-                try
-                {
-                    using var cts = new CancellationTokenSource(); operation = cts;
-                    var imported = await Task.Run(() => scanner.Acquire(backend, handle, scanSettings, home, first ? "первая сторона сканирования" : "вторая сторона сканирования", cts.Token), cts.Token);
-                    return document.AppendScanned(imported).Last().Id;
-                }
-                finally { operation = null; scanning = firstPage = false; ApplyControls(); }
-            }
-            var firstId = await ScanSide(true);
+            // Each side is one flatbed scan, straightened, trimmed and saved as a sheet; the
+            // second continues the numbering of the first.
+            var pass = new ScanPassContext { scanSettings = scanSettings, handle = handle, capture = capture };
+            var firstId = await pass.ScanAsync("Сканируем первую сторону…", true);
             if (firstId is null) return;
             if (!await Confirm("Сканирование второй стороны", "Переверните документ на стекле сканера другой стороной и нажмите «Продолжить».")) return;
-            var secondId = await ScanSide(false);
+            var secondId = await pass.ScanAsync("Сканируем вторую сторону…", false);
             if (secondId is null) return;
             firstPath = document.GetCurrentPath(firstId.Value); secondPath = document.GetCurrentPath(secondId.Value);
         }
-        ComposedPage? composedPage = null;
-        if (!await Run("Размещаем две стороны на одном листе А4…", async este =>
-        {
-            composedPage = await Task.Run(() => engine.ComposeIdentityPage(firstPath, secondPath, FileAccess.TempDirectory(Output().InputFolder), new IdentityLayout(marginMm, gapMm, targetDpi, isHorizontal, reduceToFit), autoCropEnabled), este);
-        }, DiagnosticOperation.Composition)) { if (composedPage is not null) CleanupIdentityCache(composedPage.Path); return; }
+        (capture.firstPath, capture.secondPath) = (firstPath, secondPath);
+        if (!await Run("Размещаем две стороны на одном листе А4…", capture.ComposeAsync, DiagnosticOperation.Edit)) { if (capture.composedPage is not null) CleanupIdentityCache(capture.composedPage.Path); return; }
+        AcquiredPage? composedPage = capture.composedPage;
         if (composedPage is null) return;
 
         var previewDialog = new Window { Title = "Предпросмотр — копия удостоверения на А4", Width = 740, Height = 620, MinWidth = 480, MinHeight = 360, WindowStartupLocation = WindowStartupLocation.CenterOwner };
@@ -118,12 +109,7 @@ public sealed partial class MainWindow : Window
                 var addSettings = ReadSettings();
                 addSettings.Validate();
                 if (!await PrepareCapture(addSettings)) return;
-                await Run("Добавляем лист в документ…", _ =>
-                {
-                    var imported = engine.ImportPath(composedPage!.Path, home, "копия удостоверения на А4");
-                    MergeDocument(document.AppendScanned(imported));
-                    return Task.CompletedTask;
-                }, DiagnosticOperation.Scan);
+                await Run("Добавляем лист в документ…", new ComposedAddContext { addSettings = addSettings, capture = capture }.AddComposedAsync, DiagnosticOperation.Scan);
             }
         }
         finally
@@ -138,7 +124,7 @@ public sealed partial class MainWindow : Window
     {
         try { if (File.Exists(path)) File.Delete(path); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        { journal.Record(DiagnosticOperation.Composition, DiagnosticOutcome.Failed, exception: ex); }
+        { journal.Record(DiagnosticOperation.Edit, DiagnosticOutcome.Failed, error: ex); }
     }
 
     private static Slider Adjustment() => new() { Minimum = -100, Maximum = 100, Value = 0, TickFrequency = 1, IsSnapToTickEnabled = true, SmallChange = 1, LargeChange = 10 };
@@ -204,12 +190,12 @@ public sealed partial class MainWindow : Window
     }
     private static string FeatureName(PremiumFeature feature) => feature switch
     {
-        PremiumFeature.MultipagePdf => "Многостраничный PDF и TIFF",
-        PremiumFeature.AdditionalFormats => "Дополнительные форматы изображений",
+        PremiumFeature.MultiPageDocument => "Многостраничный PDF и TIFF",
+        PremiumFeature.ExtraFormats => "Дополнительные форматы изображений",
         PremiumFeature.Ocr => "Распознавание текста и PDF с поиском",
-        PremiumFeature.Compression => "Сжатие PDF",
+        PremiumFeature.PdfCompression => "Сжатие PDF",
         PremiumFeature.AutoSave => "Автоматическое сохранение",
-        PremiumFeature.Presets => "Профили сканирования",
+        PremiumFeature.Profiles => "Профили сканирования",
         PremiumFeature.YandexDisk => "Сохранение на Яндекс Диск",
         PremiumFeature.Composition => "Две стороны на одном A4",
         PremiumFeature.Split => "Разделение пачки на PDF",

@@ -157,12 +157,12 @@ public sealed partial class MainWindow : Window
 
     private Task RotateLeft()
     {
-        return Edit(PageEdit.Rotate270);
+        return Edit(PageEdit.RotateLeft);
     }
 
     private Task RotateRight()
     {
-        return Edit(PageEdit.Rotate90);
+        return Edit(PageEdit.RotateRight);
     }
 
     private async Task CleanSelectedPaper()
@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window
 
     private Task CleanSelectedPageImage()
     {
-        return Edit(PageEdit.Cleanup);
+        return CleanPaperSelected();
     }
 
     private Task GraySelectedPageImage()

@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.VisualTree;
 using Dordabex.Core;
 using Dordabex.Engine;
-using Dordabex.Engine.Scanning;
 using System.Net.Http.Json;
 using Avalonia.Platform.Storage;
 using System.Runtime.InteropServices;
@@ -87,34 +86,11 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
         settings.Validate();
         if (!await PrepareCapture(settings)) return;
         if (!await Confirm("Две стороны — первый проход", "Положите листы в автоподатчик лицевыми сторонами в порядке чтения, например 1 → 2 → 3. После первого прохода переложите их оборотами по подсказке. Каждый лист сразу сохраняется отдельным файлом, включая пустые стороны. После двух проходов можно собрать документ кнопкой «Сохранить».")) return;
-        nint handle = TryGetPlatformHandle()?.Handle ?? nint.Zero; bool captured = false, rotateBacks = false; int pass = 0;
-        if (await Run("Сканируем лицевые стороны…", async token =>
-        {
-            var first = await ScanService.CaptureAsync(settings, new MirrorFlipper { Forward = false }, token, handle);
-            if (first.Length == 0) throw new InvalidOperationException("Скане не вернул страницы.");
-            var parts = await capturedFiles.StagePagesAsync(selectedSession, first); document ??= new DocumentSession(); document.SetMergeableSides(parts); captured = true;
-            pass = 1; status.Text = settings.SkipBlank ? $"{parts.Length} непустых листов. Пустые обороты можно оставить в сканере: внутренняя обрезка их удалит." : $"{parts.Length} лицевых сторон. Переложите их оборотами.";
-            var options = new SelectionDialog.Options { AllowRotation = true, DefaultRotate = false };
-            var rotate = await ChooseBackOrder(parts.Length, token, chosen => options = new SelectionDialog.Options { AllowRotation = true, DefaultRotate = chosen });
-            if (rotate is null) throw new OperationCanceledException(token);
-            rotateBacks = rotate.Value;
-            // Backs come out of the feeder in reverse, so the flipper is told the order to
-            // reverse; 826 is used as page width when the settings give no page size.
-            pass = 2; var back = await ScanService.CaptureAsync(settings, new MirrorFlipper { Forward = options.OrderedOrIncluded(parts.Length).Reverse, PageWidthDip = settings.PageSize?.Width ?? 826, OrientationSensor = new LocalSensor() }, token, handle);
-            IReadOnlyList<PageOrientation> indicated = options.Orientations(parts.Length);
-            var orientations = (await Task.WhenAll(Enumerable.Range(0, back.Length).Select(i => Task.Run(() => OrientationAnalyzer.AnalyzeAuto(back[i]).Orientation, token)))).ToArray();
-            // A detected orientation is applied only where the user's choice for that sheet is not
-            // Unchanged; Zip stops at the shorter list if fewer backs than fronts come back.
-            var accepted = indicated.Zip(orientations, (indicated, detected) => indicated == PageOrientation.Unchanged ? indicated : detected).ToArray();
-            // Rotation wraps at 360 and orientation wraps modulo 4 with the bit mask, e.g.
-            // orientation 3 plus 2 gives 5 & 3 = 1.
-            if (rotateBacks) back = back.Select((p, i) => p with { Rotation = (p.Rotation + accepted[i]) % 360, Orientation = (PageOrientation)(((int)p.Orientation + (int)accepted[i]) & 3) }).ToArray();
-            document.MergeBackSides(back); capturedFiles.ClearLastSavedSize(); RefreshPages(parts[0].Id);
-            int rotated = accepted.Count(o => o != PageOrientation.Unchanged);
-            // A count mismatch between passes is reported as a review hint rather than an error.
-            bool includesBlankReview = parts.Length != back.Length && document.BlankCandidateCount > 0;
-            status.Text = parts.Length == back.Length ? $"Обе стороны соединены: лицо → оборот каждого листа.{(rotated == 0 ? "" : " Автоповорот: " + rotated + " из " + back.Length + ".")} Отдельные файлы и значения поворота уже в папке. Можно собрать документ." : $"Добавлено {back.Length} из {parts.Length}. Это не ошибка: пустые или обложечные листы справа можно оставить, отделить названучной линией и удалить до разъединения.";
-        }, DiagnosticOperation.Scan) && captured) status.Text = "Обе стороны соединены: лицо → оборот каждого листа. Отдельные файлы уже в папке. Можно собрать документ.";
+        nint handle = TryGetPlatformHandle()?.Handle ?? nint.Zero;
+        // Import runs both feeder passes through ManualDuplexCapture, saving every page as it
+        // arrives, and interleaves fronts and backs once both passes are in.
+        if (await Run("Сканируем лицевые стороны…", token => Import(settings, handle, token), DiagnosticOperation.Scan))
+            status.Text = "Обе стороны соединены: лицо → оборот каждого листа. Отдельные файлы уже в папке. Можно собрать документ.";
     }
 
     private void ConfigurePageInteractions()

@@ -37,14 +37,14 @@ public sealed partial class MainWindow : Window
         duplex.IsCheckedChanged += async (_, _) => { RefreshDeviceCapabilityHint(); await ApplyCapabilities(); };
         // Width and height share one handler. Changing either one refreshes the paper hint, the
         // document metrics and the preview.
-        width.ValueChanged += (_, _) => { RefreshPaperHint(); RefreshDocumentMetrics(); SchedulePreview(); };
-        height.ValueChanged += (_, _) => { RefreshPaperHint(); RefreshDocumentMetrics(); SchedulePreview(); };
+        width.ValueChanged += (s, e) => { PaperSizeChanged(s, e); RefreshDocumentMetrics(); SchedulePreview(); };
+        height.ValueChanged += (s, e) => { PaperSizeChanged(s, e); RefreshDocumentMetrics(); SchedulePreview(); };
         ToolTip.SetTip(feeder, "Включите для пачки листов в автоподатчике. Без галочки сканируется один лист.");
         ToolTip.SetTip(duplex, "Нужен сканер с автоматическим сканированием обеих сторон. Ручное сканирование доступно в настройках.");
         devices.ItemTemplate = new FuncDataTemplate<ScannerSource?>((s, _) => new TextBlock
         { Text = s is null ? "Сканер: выберите либо обновите список" : $"{s.Name} · {s.Provider}", TextTrimming = TextTrimming.CharacterEllipsis, FontSize = 12 });
 
-        var advanced = new StackPanel { Spacing = 10 };
+        advanced = new StackPanel { Spacing = 10 };
         ToolTip.SetTip(fullArea, "Для одного листа захватывать максимальную область, которую сообщает драйвер. Бумага должна целиком лежать на стекле. В автоподатчике используется заданный формат листа.");
         fullArea.IsCheckedChanged += (_, _) => SchedulePreview();
         native.IsCheckedChanged += (_, _) => SchedulePreview();
@@ -52,19 +52,19 @@ public sealed partial class MainWindow : Window
         advanced.Children.Add(native);
         advanced.Children.Add(deskew);
         advanced.Children.Add(blank);
-        advanced.Children.Add(IconButton("Ручное сканирование двух сторон…", "scan", SimplexJoin));
+        advanced.Children.Add(IconButton("Ручное сканирование двух сторон…", "scan", ManualDuplex));
         advanced.Children.Add(IconButton("Обновить список сканеров", "settings", RefreshDevices));
-        var capabilityInfo = Caption("Возможности определяет драйвер сканера.");
+        capabilityInfo = Caption("Возможности определяет драйвер сканера.");
         advanced.Children.Add(ActionButton("Возможности устройства", ShowCapabilities));
         advanced.Children.Add(capabilityInfo);
         // The A4 region is chosen first and the scan starts only after that finishes, so the scan
         // uses the new region.
-        advanced.Children.Add(ActionButton("Сканировать область A4", async () => { await ChooseA4Region(); await Scan(); }));
+        advanced.Children.Add(ActionButton("Сканировать область A4", async () => { ApplyLetterFormat(); await Scan(); }));
         var output = new StackPanel { Spacing = 10 };
         output.Children.Add(Caption("В имени <###> заменяется номером, <D> — датой, <T> — временем. PDF и TIFF объединяют страницы в порядке справа."));
         output.Children.Add(Caption("Каждый отсканированный лист сразу сохраняется отдельным файлом в выбранной папке. Кнопка «Сохранить» собирает документ из страниц справа. Сжатие и поиск по тексту применяются при его сохранении."));
         AddField(output, "Язык распознавания", language); AddField(output, "Качество JPEG, %", quality); output.Children.Add(Caption("Сжатие PDF: цветные страницы до 200 dpi, JPEG 75%. Ч/б текст — без потерь. Исходники сохраняются."));
-        var profileFields = new StackPanel { Spacing = 10 };
+        profileFields = new StackPanel { Spacing = 10 };
         AddField(profileFields, "Название профиля", profileName);
         profileFields.Children.Add(IconButton("Сохранить профиль", "save", SaveProfile));
         profileFields.Children.Add(IconButton("Удалить профиль", "delete", DeleteProfile));
@@ -82,17 +82,17 @@ public sealed partial class MainWindow : Window
         profileRow.Children.Add(Caption("Профиль"));
         profile.MinHeight = 30; profile.FontSize = 12;
         Grid.SetColumn(profile, 1); profileRow.Children.Add(profile);
-        var manageProfiles = IconButton("Профили сканирования", "profile", ShowProfileManager, labeled: true);
+        var manageProfiles = IconButton("Профили сканирования", "profile", OpenProfileOptions, iconOnly: true);
         Grid.SetColumn(manageProfiles, 2); profileRow.Children.Add(manageProfiles);
         scanChoice.Children.Add(profileRow);
         scanChoice.Children.Add(feeder); scanChoice.Children.Add(duplex);
-        var dpiPicker = Pick(["75", "100", "150", "200", "300", "600", "1200"]); dpiPicker.SelectedIndex = 3;
+        dpiPicker = Pick(["75", "100", "150", "200", "300", "600", "1200"]); dpiPicker.SelectedIndex = 3;
         AutomationProperties.SetName(dpiPicker, "Разрешение, dpi");
-        // The picker sets dpi, and dpi.ValueChanged calls RefreshDpiPicker, so every change passes
+        // The picker sets dpi, and dpi.ValueChanged calls SynchronizeDpi, so every change passes
         // through both directions. Index 3 is the 200 dpi default. Entries that do not parse as
         // numbers are ignored and leave dpi unchanged.
-        dpiPicker.SelectionChanged += (_, _) => { if (dpiPicker.SelectedItem is string value && int.TryParse(value, out var picked)) dpi.Value = picked; };
-        dpi.ValueChanged += (_, _) => RefreshDpiPicker();
+        dpiPicker.SelectionChanged += SelectDpi;
+        dpi.ValueChanged += SynchronizeDpi;
         var captureSettings = new Grid { ColumnDefinitions = new("*,82"), ColumnSpacing = 8 };
         color.FontSize = dpiPicker.FontSize = 12;
         captureSettings.Children.Add(Labeled("Цвет", color));
@@ -106,17 +106,17 @@ public sealed partial class MainWindow : Window
         left.Children.Add(scanChoice);
         var scanButtons = new StackPanel { Spacing = 6 };
         var scan = IconButton("Сканировать", "scan", Scan); scan.Classes.Add("primary"); scan.MinHeight = 38; ToolTip.SetTip(scan, "Каждый лист сразу сохраняется в выбранную папку и добавляется в список справа. Следующее сканирование продолжит документ.");
-        scanButtons.Children.Add(scan); var settings = IconButton("Настройки сканера", "settings", ShowSettings); settings.Classes.Add("toolbar"); scanButtons.Children.Add(settings);
+        scanButtons.Children.Add(scan); var settings = IconButton("Настройки сканера", "settings", ShowAdvancedSettings); settings.Classes.Add("toolbar"); scanButtons.Children.Add(settings);
         Grid.SetRow(scanButtons, 2); left.Children.Add(scanButtons);
 
         var editing = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, Margin = new(0, 0, 0, 6) };
-        undoAction = IconButton("Отменить", "undo", Undo, labeled: true); redoAction = IconButton("Повторить", "redo", Redo, labeled: true);
-        var listColorTools = new StackPanel { Spacing = 8 };
-        listColorTools.Children.Add(IconButton("Оттенки серого", "original", ToGray));
-        listColorTools.Children.Add(IconButton("Чёрно-белое", "original", () => _ = Threshold()));
-        listColorTools.Children.Add(IconButton("Очистить фон бумаги…", "original", ShowWhitePageAdvisor));
-        listColorTools.Children.Add(IconButton("Восстановить оригинал", "original", RestoreOriginal));
-        foreach (var button in new[] { IconButton("Повернуть влево на 90°", "rotate-left", () => Rotation(-90), true), IconButton("Повернуть вправо на 90°", "rotate-right", () => Rotation(90), true), IconButton("Выровнять", "straighten", StraightenSelected), IconButton("Обрезать", "crop", Crop), IconButton("Автообрезка", "crop", AutoCropSelected), IconButton("Цвет", "original", ShowColorTools), undoAction, redoAction })
+        undoAction = IconButton("Отменить", "undo", Undo, iconOnly: false); redoAction = IconButton("Повторить", "redo", Redo, iconOnly: false);
+        colorTools = new StackPanel { Spacing = 8 };
+        colorTools.Children.Add(IconButton("Оттенки серого", "original", GraySelectedPageImage));
+        colorTools.Children.Add(IconButton("Чёрно-белое", "original", BlackWhiteSelectedPageImage));
+        colorTools.Children.Add(IconButton("Очистить фон бумаги…", "original", CleanSelectedPaper));
+        colorTools.Children.Add(IconButton("Восстановить оригинал", "original", RestoreOriginal));
+        foreach (var button in new[] { IconButton("Повернуть влево на 90°", "rotate-left", RotateLeft, true), IconButton("Повернуть вправо на 90°", "rotate-right", RotateRight, true), IconButton("Выровнять", "straighten", StraightenSelected), IconButton("Обрезать", "crop", Crop), IconButton("Автообрезка", "crop", AutoCropSelected), IconButton("Цвет", "original", OpenCleanImageOptions), undoAction, redoAction })
         {
             button.Classes.Add("toolbar");
             editing.Children.Add(button);
@@ -126,40 +126,40 @@ public sealed partial class MainWindow : Window
 
         emptyPreview.Children.Add(new TextBlock { Text = "Документ начинается\nс первого листа", FontSize = 20, FontWeight = FontWeight.SemiBold, TextAlignment = TextAlignment.Center });
         emptyPreview.Children.Add(Caption("Нажмите «Сканировать» или добавьте файлы."));
-        var preview = new Grid { ClipToBounds = true };
+        preview = new Grid { ClipToBounds = true };
         preview.Children.Add(emptyPreview);
         // The children are added in this order so they stack correctly: the empty-state hint at
         // the bottom, then the page image, then the crop overlay on top. This keeps the crop frame
         // visible over the image.
         preview.Children.Add(image);
         preview.Children.Add(cropOverlay);
-        var viewport = new ScrollViewer { Content = preview, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        viewport = new ScrollViewer { Content = preview, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         // The image is refitted when either the viewport or the preview content changes size. Both
         // resize paths are needed: one covers window resizing and the other covers loading a
         // different page image.
-        var zoom = 1d; viewport.SizeChanged += (_, _) => FitWhenNeeded();
+        zoom = 1d; viewport.SizeChanged += PreviewSizeChanged;
         // Crop dragging is handled on the preview grid, not on the image, so the pointer keeps
         // being tracked across the whole preview area. ClipToBounds stops the crop frame from
         // being drawn outside it.
-        preview.PointerPressed += BeginCrop; preview.PointerMoved += MoveCrop; preview.PointerReleased += EndCrop; preview.SizeChanged += (_, _) => FitWhenNeeded();
+        preview.PointerPressed += StartCrop; preview.PointerMoved += UpdateCrop; preview.PointerReleased += EndCrop; preview.SizeChanged += (_, _) => UpdatePreviewFit();
         var canvas = new Border { Child = viewport, Padding = new(14) };
         canvas.Classes.Add("canvas");
         var zoomBar = new Grid { ColumnDefinitions = new("*,Auto"), Margin = new Thickness(0, 4, 0, 0) };
         pageInfo.Classes.Add("caption"); pageInfo.TextWrapping = TextWrapping.NoWrap; pageInfo.TextTrimming = TextTrimming.CharacterEllipsis;
         zoomBar.Children.Add(pageInfo);
         var zoomButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
-        zoomButtons.Children.Add(IconButton("Уменьшить масштаб", "minus", Zoom, true));
-        zoomButtons.Children.Add(ActionButton("Вписать", Fit));
-        zoomButtons.Children.Add(IconButton("Увеличить масштаб", "plus", Zoom, true));
+        zoomButtons.Children.Add(IconButton("Уменьшить масштаб", "minus", ZoomOut, true));
+        zoomButtons.Children.Add(ActionButton("Вписать", FitPage));
+        zoomButtons.Children.Add(IconButton("Увеличить масштаб", "plus", ZoomIn, true));
         Grid.SetColumn(zoomButtons, 1); zoomBar.Children.Add(zoomButtons);
         var center = new Grid { RowDefinitions = new("Auto,*,Auto"), Margin = new(10, 0) };
         center.Children.Add(editing); Grid.SetRow(canvas, 1); center.Children.Add(canvas); Grid.SetRow(zoomBar, 2); center.Children.Add(zoomBar);
-        pages.ItemTemplate = new FuncDataTemplate<DocumentPage?>(Thumb);
+        pages.ItemTemplate = new FuncDataTemplate<DocumentPage>(BuildPageTile);
         // While suppressSelectionEvents is set, only the selection summary is refreshed. Any
         // pending page-name edit is committed and the old preview cancelled before a new one is
         // scheduled, so a rename cannot land on the newly selected page and a stale render cannot
         // replace the new preview.
-        pages.SelectionChanged += async (_, _) => { if (suppressSelectionEvents) { RefreshDocumentSelectionSummary(); return; } CommitPageNameEdit(); PageSelectionChanged(); await CancelPreview(); SchedulePreview(); };
+        pages.SelectionChanged += async (s, e) => { if (suppressSelectionEvents) { RefreshDocumentSelectionSummary(); return; } PageSelected(s, e); await CancelPreview(); SchedulePreview(); };
         ConfigurePageInteractions();
         pageCount.FontSize = 14; pageCount.VerticalAlignment = VerticalAlignment.Center; pageCount.TextTrimming = TextTrimming.CharacterEllipsis;
         var reset = IconButton("Сбросить", "new", NewDocument);
@@ -199,25 +199,23 @@ public sealed partial class MainWindow : Window
             // scaled above 200%.
             var logo = Bitmap.DecodeToWidth(logoStream, 64, BitmapInterpolationMode.HighQuality);
             identity.Children.Add(new Image { Source = logo, Width = 28, Height = 28 });
-            Closed += (_, _) => logo.Dispose();
+            base.Closed += (_, _) => logo.Dispose();
         }
         identity.Children.Add(new TextBlock { Text = "Сканцеляр", FontSize = 20, FontWeight = FontWeight.SemiBold });
         header.Children.Add(identity);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
-        foreach (var action in new[] { IconButton("Новый", "new", NewDocument), IconButton("Открыть", "open", OpenDocument), IconButton("Добавить файлы", "import", Import), IconButton("Распознать", "ocr", Recognize), IconButton("Печать", "print", Print, labeled: true), IconButton("Копия: сканировать и напечатать", "copy", Copy, labeled: true) })
+        foreach (var action in new[] { IconButton("Новый", "new", NewDocument), IconButton("Открыть", "open", OpenDocument), IconButton("Добавить файлы", "import", Import), IconButton("Распознать", "ocr", Recognize), IconButton("Печать", "print", Print, iconOnly: false), IconButton("Копия: сканировать и напечатать", "copy", Copy, iconOnly: false) })
         { action.Classes.Add("toolbar"); actions.Children.Add(action); }
         var printLayout = new MenuFlyout();
         var densePrint = new Avalonia.Controls.MenuItem { Header = "Две стороны на A4 · Pro" };
-        // The page-name edit is committed before the layout is built, so a name still being typed
-        // is included. Both tasks are started without being awaited, because the menu Click
-        // handler is synchronous.
-        densePrint.Click += (_, _) => { _ = CommitPageNameEdit(); _ = CreateDensePrint(); };
+        // Both handlers report their own errors, because the menu Click handler is synchronous.
+        densePrint.Click += ComposeIdentityClicked;
         var nupFile = new Avalonia.Controls.MenuItem { Header = "Разделить на PDF · Pro" };
-        nupFile.Click += (_, _) => { _ = CommitPageNameEdit(); _ = CreateFlattenedPdf(); };
+        nupFile.Click += ExportBatchByN_Click;
         printLayout.Items.Add(densePrint); printLayout.Items.Add(nupFile);
         // The button's own action does nothing; the two layout commands are reached only through
         // its flyout.
-        var layoutButton = IconButton("Документы", "layout", () => { }, labeled: true);
+        var layoutButton = IconButton("Документы", "layout", () => { }, iconOnly: false);
         layoutButton.Flyout = printLayout;
         layoutButton.Classes.Add("toolbar"); ToolTip.SetTip(layoutButton, "Две стороны на A4 или разделение пачки на PDF · Pro");
         actions.Children.Add(layoutButton);
@@ -226,22 +224,22 @@ public sealed partial class MainWindow : Window
         var secondary = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
         licenseButton.Click += (_, _) => ShowLicense(); licenseButton.Classes.Add("toolbar");
         secondary.Children.Add(licenseButton);
-        var themes = Pick(["Системная", "Светлая", "Тёмная"]); themes.Width = 112; themes.FontSize = 12;
+        themes = Pick(["Системная", "Светлая", "Тёмная"]); themes.Width = 112; themes.FontSize = 12;
         AutomationProperties.SetName(themes, "Тема оформления");
-        var themeStore = new ThemePreferenceStore(Path.Combine(home, "appearance.json"));
+        themeStore = new ThemePreferenceStore(Path.Combine(home, "appearance.json"));
         // The stored theme is cast straight to an index, so the order of the theme picker entries
         // must match the order of the stored values. If the theme cannot be read, the error is
         // logged, shown in the status bar and the window keeps loading.
         try { themes.SelectedIndex = (int)themeStore.Load(); }
-        catch (Exception ex) { journal.Record(DiagnosticOperation.Interface, DiagnosticOutcome.Failed, exception: ex); status.Text = "Не удалось прочитать тему: " + ex.Message; }
-        // The current theme is applied once with false before the change handler is attached, so
-        // the initial assignment above does not go through the handler. The task is not awaited.
-        _ = ApplyAppearanceAsync(false);
-        themes.SelectionChanged += (_, _) => _ = ApplyAppearanceAsync();
+        catch (Exception ex) { journal.Record(DiagnosticOperation.Ui, DiagnosticOutcome.Failed, error: ex); status.Text = "Не удалось прочитать тему: " + ex.Message; }
+        // The current theme is applied once before the change handler is attached, so the initial
+        // assignment above is not saved again.
+        ApplyTheme();
+        themes.SelectionChanged += Theme;
         secondary.Children.Add(themes);
         Grid.SetColumn(secondary, 2); header.Children.Add(secondary);
 
-        format.SelectionChanged += (_, _) => { RefreshExportStatus(); SchedulePreview(); }; exportSelection.IsCheckedChanged += (_, _) => { RefreshExportStatus(); SchedulePreview(); }; template.TextChanged += (_, _) => ValidateOutput(); counter.ValueChanged += (_, _) => ValidateOutput();
+        format.SelectionChanged += (s, e) => { FormatChanged(s, e); SchedulePreview(); }; exportSelection.IsCheckedChanged += (s, e) => { ExportOptionChanged(s, e); SchedulePreview(); }; template.TextChanged += ExportTextChanged; counter.ValueChanged += ExportNumberChanged;
         var shell = new Grid { RowDefinitions = new("Auto,*") };
         shell.Margin = new Thickness(10, 8, 10, 0); shell.Children.Add(header); Grid.SetRow(outer, 1); shell.Children.Add(outer);
         // The middle row is 3 px tall and holds only the progress bar, which sits between the body

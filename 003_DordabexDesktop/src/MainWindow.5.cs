@@ -242,7 +242,7 @@ public sealed partial class MainWindow : Window
         clipboardBitmap?.Dispose();
         bitmap?.Dispose();
         engine.Dispose();
-        journal.Record(DiagnosticOperation.Session, DiagnosticOutcome.Closed);
+        journal.Record(DiagnosticOperation.Startup, DiagnosticOutcome.Completed);
     }
 
     /// <summary>Bounded preview decode; never retain the complete source raster.</summary>

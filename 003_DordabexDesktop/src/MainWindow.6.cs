@@ -30,9 +30,9 @@ public sealed partial class MainWindow : Window
     private async void ExportBatchByN_Click(object? sender, RoutedEventArgs e)
     {
         var pages = document.Pages;
-        if (pages.Count == 0) return;
+        if (pages.Count == 0 || !await RequirePro(PremiumFeature.Split)) return;
 
-        var pageIds = selectedPageIds();
+        var pageIds = Selected();
         // An empty selection means export every page. Selected pages keep document order, not
         // selection order.
         var selectedSet = new System.Collections.Generic.HashSet<Guid>(pageIds);
@@ -181,12 +181,13 @@ public sealed partial class MainWindow : Window
         var attemptSettings = baseSettings with { NextNumber = nextNumber };
         BatchResult? result = null;
         string? runError = null;
-        await RunWithOverlay("Экспортируем группы…", async ct =>
+        await Run("Экспортируем группы…", async ct =>
         {
             try
             {
                 var progress = CreateOperationProgress();
                 result = await BatchExporter.ExportAsync(engine, sourceSession, groups, attemptSettings, ct, progress, attemptTime);
+                foreach (var file in result.Files) await UploadSavedAsync(file);
                 // Cancellation and error results are turned into exceptions so the overlay sees
                 // them as failures. runError holds the message for the alert below.
                 if (result.Cancelled) ct.ThrowIfCancellationRequested();
@@ -197,7 +198,7 @@ public sealed partial class MainWindow : Window
                 runError = ex.Message;
                 throw;
             }
-        });
+        }, DiagnosticOperation.Export);
         // A null result means ExportAsync never returned. In that case the counter and settings
         // stay untouched.
         if (result is null)

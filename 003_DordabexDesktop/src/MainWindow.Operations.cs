@@ -28,18 +28,23 @@ public sealed partial class MainWindow
         if (operation is not null || isDragging) return;
         Guard(() =>
         {
-            var path = ValidatePageFilePath(id, requireFile: true);
-            var info = new ProcessStartInfo();
-            // Only Windows uses shell execute, so the file path itself is the target. macOS and
-            // Linux launch "open" or "xdg-open" directly, with the path passed as a separate
-            // argument so spaces need no quoting.
-            if (OperatingSystem.IsWindows()) { info.FileName = path; info.UseShellExecute = true; }
-            else if (OperatingSystem.IsMacOS()) { info.FileName = "open"; info.ArgumentList.Add(path); info.UseShellExecute = false; }
-            else { info.FileName = "xdg-open"; info.ArgumentList.Add(path); info.UseShellExecute = false; }
-            // The Process object is disposed right away. The viewer keeps running on its own, and
-            // nothing waits for it to exit.
-            using var process = Process.Start(info);
+            OpenWithSystem(ValidatePageFilePath(id, opening: true));
         });
+    }
+
+    /// <summary>Opens a file or an address in the program the system chooses for it.</summary>
+    private static void OpenWithSystem(string path)
+    {
+        var info = new ProcessStartInfo();
+        // Only Windows uses shell execute, so the file path itself is the target. macOS and
+        // Linux launch "open" or "xdg-open" directly, with the path passed as a separate
+        // argument so spaces need no quoting.
+        if (OperatingSystem.IsWindows()) { info.FileName = path; info.UseShellExecute = true; }
+        else if (OperatingSystem.IsMacOS()) { info.FileName = "open"; info.ArgumentList.Add(path); info.UseShellExecute = false; }
+        else { info.FileName = "xdg-open"; info.ArgumentList.Add(path); info.UseShellExecute = false; }
+        // The Process object is disposed right away. The viewer keeps running on its own, and
+        // nothing waits for it to exit.
+        using var process = Process.Start(info);
     }
 
     /// <summary>
@@ -51,7 +56,7 @@ public sealed partial class MainWindow
         if (operation is not null || isDragging) return;
         Guard(() =>
         {
-            var path = ValidatePageFilePath(id, requireFile: false);
+            var path = ValidatePageFilePath(id, opening: false);
             var info = new ProcessStartInfo();
             // "/select," and the path are passed as two separate arguments, so explorer receives
             // them as two tokens.
@@ -81,7 +86,7 @@ public sealed partial class MainWindow
         // shown to the user.
         if (ids.Length == 0) throw new ArgumentException("Выберите страницы для очистки фона.");
         var source = document.GetCurrentPath(ids[0]);
-        using var before = Bitmap(source);
+        using var before = LoadThumbnail(source);
         Bitmap? after = null;
         string? previewPath = null;
         int? previewStrength = null;
@@ -168,7 +173,7 @@ public sealed partial class MainWindow
                     return;
                 }
                 previewPath = result.Path;
-                after = Bitmap(result.Path);
+                after = LoadThumbnail(result.Path);
                 afterImage.Source = after;
                 apply.IsEnabled = true;
                 feedback.Text = $"Осветление {level}%. Применение создаст редакции для выбранных страниц; Ctrl+Z отменит правку.";
@@ -243,7 +248,7 @@ public sealed partial class MainWindow
                 // so the count always reaches ids.Length.
                 progress.Report(new DocumentProgress("Обработано страниц", i + 1, ids.Length));
             }
-        }, DiagnosticOperation.CleanBackground))
+        }, DiagnosticOperation.Edit))
             status.Text = $"Фон осветлён: {changed} из {ids.Length}. Исходники сохранены. Ctrl+Z — отменить.";
     }
 

@@ -24,12 +24,9 @@ public sealed partial class MainWindow : Window
         var root = Path.Combine(home, "documents");
         var recovery = Path.Combine(home, "recovery");
         var active = document.DirectoryPath;
-        // DraftCleanup.MaximumAge is given in days and counted back from the current UTC time. The
-        // cutoff is read once, when the dialog opens, so the list does not change while it is
-        // shown.
-        var candidates = await Task.Run(() =>
-            DraftCleanup.Candidates(root, active,
-                DateTimeOffset.UtcNow.AddDays(-DraftCleanup.MaximumAge), CancellationToken.None));
+        // DraftCleanup.Preview lists documents older than 30 days, counted back from the current
+        // UTC time. The list is read once, when the dialog opens, and after each move.
+        var candidates = await Task.Run(() => DraftCleanup.Preview(root, active, DateTimeOffset.UtcNow));
 
         var list = new ListBox(); list.ItemsSource = candidates; list.SelectionMode = SelectionMode.Multiple;
         list.ItemTemplate = new FuncDataTemplate<DraftCandidate>((item, _) =>
@@ -53,47 +50,13 @@ public sealed partial class MainWindow : Window
         // While a move or a cleanup runs, closing is blocked. Otherwise the dialog could close
         // while the background task is still changing folders.
         dialog.Closing += (_, args) => { if (editing) { args.Cancel = true; feedback.Text = "Подождите окончания действия."; } };
+        var drafts = new DraftsDialogContext { list = list, feedback = feedback, ue = this, dialog = dialog, root = root, recovery = recovery, active = active };
+        // Moving is refused for the whole selection when one chosen document must stay; the list
+        // is read again afterwards.
         var archive = ActionButton("Перенести выбранные", async () =>
         {
-            if (list.SelectedItems is not { Count: > 0 } selected)
-            {
-                feedback.Text = "Выберите хотя бы один документ.";
-                return;
-            }
-            var chosen = selected.OfType<DraftCandidate>().ToArray();
-            // If any selected entry is not a DraftCandidate, the selection and the shown list no
-            // longer match. The handler stops here instead of moving only part of what the user
-            // chose.
-            if (chosen.Length != selected.Count)
-            {
-                feedback.Text = "Список устарел. Закройте окно и откройте его снова.";
-                return;
-            }
-            if (await Confirm("Перенести выбранные документы?", $"Перенести документов: {chosen.Length}? Текущий и несохранённые документы останутся на месте.") != true)
-                return;
-
             editing = true;
-            feedback.Text = "Выполняется перенос…";
-            try
-            {
-                // The active document path is passed again at move time, so MoveToRecovery can
-                // check the chosen items against it a second time.
-                var items = await Task.Run(() => DraftCleanup.MoveToRecovery(root, active, chosen, recovery, CancellationToken.None));
-                // This assumes MoveToRecovery returns one entry per document it moved. For
-                // example, 5 chosen and 3 returned gives failed = 2.
-                var failed = chosen.Length - items.Count;
-                feedback.Text = items.Count == 0 ? "Ничего не перенесено: документы были изменены или уже недоступны."
-                    : failed == 0 ? $"Перемещено документов: {items.Count}. Их можно вернуть по кнопке «Восстановить…»."
-                    : $"Перемещено документов: {items.Count}. Не удалось перенести: {failed}.";
-                // The dialog closes only after at least one document has moved. When nothing
-                // moved, it stays open so the message can be read.
-                if (items.Count > 0) dialog.Close();
-            }
-            catch (Exception exception)
-            {
-                feedback.Text = exception is OperationCanceledException ? "Операция отменена."
-                    : $"Не удалось перенести документы: {exception.Message}";
-            }
+            try { await drafts.ArchiveSelectedAsync(); }
             finally
             {
                 // The flag is reset in finally, so a failed or cancelled move cannot leave the
@@ -104,12 +67,12 @@ public sealed partial class MainWindow : Window
         actions.Children.Add(archive);
         actions.Children.Add(ActionButton("Убрать пустые", async () =>
         {
-            if (await Confirm("Убрать пустые папки?", "Будут удалены только пустые служебные папки. Папки с документами и файлами не изменяются.") != true) return;
+            if (await Confirm("Убрать пустые документы?", "Пустые документы переносятся в папку восстановления. Папки с документами и файлами не изменяются.") != true) return;
             editing = true;
             try
             {
-                var removed = await Task.Run(() => DraftCleanup.RemoveEmptyDirectories(root, CancellationToken.None));
-                feedback.Text = removed == 0 ? "Пустых папок для удаления не найдено." : $"Удалено пустых папок: {removed}.";
+                var removed = await Task.Run(() => DraftCleanup.ArchiveEmpty(root, recovery, active));
+                feedback.Text = removed == 0 ? "Пустых документов не найдено." : $"Перенесено пустых документов: {removed}.";
                 if (removed > 0) dialog.Close();
             }
             catch (Exception exception)
@@ -200,8 +163,8 @@ public sealed partial class MainWindow : Window
         });
         // The open button is rebuilt whenever the selection changes, and also once right away so
         // it starts with the icon.
-        list.SelectionChanged += (_, _) => UpdateIconButton(open, GetGeometries("folder_open"));
-        UpdateIconButton(open, GetGeometries("folder_open"));
+        list.SelectionChanged += (_, _) => UpdateIconButton(open, GetGeometries("open"));
+        UpdateIconButton(open, GetGeometries("open"));
         list.DoubleTapped += (_, _) => { if (list.SelectedItem is RecentDocument recent) dialog.Close(recent.DirectoryPath); };
         open.IsDefault = true;
         actionPanel.Children.Add(open);

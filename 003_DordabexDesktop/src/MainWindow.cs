@@ -55,7 +55,7 @@ public sealed partial class MainWindow
 
     private void ShowError(Exception ex)
     {
-        journal.Record(DiagnosticOperation.Settings, DiagnosticOutcome.Failure, error: ex);
+        journal.Record(DiagnosticOperation.Ui, DiagnosticOutcome.Failed, error: ex);
         status.Text = "Ошибка: " + ex.Message;
     }
 
@@ -158,7 +158,7 @@ public sealed partial class MainWindow
     private async Task<bool> Run(
         string message,
         Func<CancellationToken, Task> work,
-        DiagnosticOperation kind = DiagnosticOperation.Settings)
+        DiagnosticOperation kind = DiagnosticOperation.Ui)
     {
         // Only one operation runs at a time, and none starts while a drag is in progress. Callers
         // get false back and must not assume the work ran.
@@ -181,7 +181,7 @@ public sealed partial class MainWindow
             // Work that returns normally after a cancel request is still treated as canceled, so a
             // success is never reported for an operation the user stopped.
             token.ThrowIfCancellationRequested();
-            journal.Record(kind, DiagnosticOutcome.Succeeded, document.Pages.Count,
+            journal.Record(kind, DiagnosticOutcome.Completed, document.Pages.Count,
                 timer.ElapsedMilliseconds);
             status.Text = "Готово. Страниц: " + document.Pages.Count;
             return true;
@@ -194,7 +194,7 @@ public sealed partial class MainWindow
             var canceled = ex is not CaptureSaveException &&
                 (ex is OperationCanceledException || token.IsCancellationRequested);
             journal.Record(kind,
-                canceled ? DiagnosticOutcome.Canceled : DiagnosticOutcome.Failure,
+                canceled ? DiagnosticOutcome.Cancelled : DiagnosticOutcome.Failed,
                 document.Pages.Count,
                 timer.ElapsedMilliseconds,
                 canceled ? null : ex);
@@ -220,18 +220,20 @@ public sealed partial class MainWindow
         if (!await Run("Ищем установленные сканеры…",
                 async token =>
                 {
-                    catalog = await scanner.ListSourcesAsync(token);
+                    catalog = await engine.ListSourcesAsync(token);
                 },
-                DiagnosticOperation.Discovery))
+                DiagnosticOperation.Devices))
             return;
 
         // A null catalog after a successful run means the work did not assign it, and the status
         // from Run is kept.
         if (catalog is null) return;
+        devices.ItemsSource = catalog.Sources;
+        devices.SelectedItem = catalog.Sources.FirstOrDefault(s => s.Key == key) ?? (catalog.Sources.Count == 1 ? catalog.Sources[0] : null);
 
         if (catalog.Warnings.Count > 0)
         {
-            journal.Record(DiagnosticOperation.Discovery, DiagnosticOutcome.Degraded);
+            journal.Record(DiagnosticOperation.Devices, DiagnosticOutcome.Warning);
             status.Text = catalog.Sources.Count > 0
                 ? "Некоторые источники недоступны. Можно сканировать через найденные устройства."
                 : "Сканеры не найдены. Проверьте подключение и драйвер устройства.";
@@ -246,11 +248,11 @@ public sealed partial class MainWindow
         }
     }
 
-    private async Task ShowStatusDetails()
+    private async Task ShowStatusDetails(string title = "Подробности сообщения", string? details = null)
     {
         var dialog = new Window
         {
-            Title = "Подробности сообщения",
+            Title = title,
             Width = 760,
             Height = 440,
             MinWidth = 400,
@@ -259,7 +261,7 @@ public sealed partial class MainWindow
         };
         var text = new TextBox
         {
-            Text = diagnosticDetails,
+            Text = details ?? diagnosticDetails,
             IsReadOnly = true,
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap
@@ -398,7 +400,7 @@ public sealed partial class MainWindow
             preview ? "Получаем предпросмотр со стекла…" : "Сканируем. Каждый лист сохраняется в выбранную папку…",
             async token => savedPages = await CaptureAsync(settings, preview, capture, pw, ph, handle, token),
             preview
-                ? DiagnosticOperation.PreviewScan
+                ? DiagnosticOperation.Preview
                 : DiagnosticOperation.Scan);
         if (success && !preview)
             status.Text = $"Сканирование завершено. Файлов в выбранной папке: {savedPages}. Можно сканировать дальше или собрать документ.";
@@ -444,7 +446,10 @@ public sealed partial class MainWindow
                 $"Файлов: {targets.Count}\nПапка: {settings.OutputFolder}\nПервый: {Path.GetFileName(targets[0])}"))
                 return;
             await Run("Сохраняем страницы…",
-                token => Task.Run(() => document.Materialize(ids, settings, token, DateTime.Now), token),
+                token => Task.Run(async () =>
+                {
+                    foreach (var file in document.Materialize(ids, settings, token, DateTime.Now)) await UploadSavedAsync(file);
+                }, token),
                 DiagnosticOperation.Export);
             return;
         }
@@ -474,11 +479,12 @@ public sealed partial class MainWindow
             ? await ChooseAssemblyCleanup(ids, target)
             : false;
         if (cleanupChoice is null) return;
-        MaintenanceResult? cleanup = null;
+        CaptureCleanup? cleanup = null;
         var completed = await Run("Сохраняем документ…",
-            token => Task.Run(() =>
+            token => Task.Run(async () =>
             {
                 var saved = document.Materialize(ids, settings, target, overwrite, token, DateTime.Now);
+                await UploadSavedAsync(saved.Path);
                 // Raw sources are removed only after Materialize returns. A failed or canceled
                 // save therefore never deletes the page files.
                 if (cleanupChoice == true) cleanup = document.RemoveRawSources(ids, saved, token);

@@ -1,0 +1,17 @@
+using Avalonia.Controls;
+
+namespace Dordabex.Desktop;
+
+public sealed partial class MainWindow : Window
+{
+    /// <summary>The drafts dialog's state: its list and feedback line, and the folders it works on.</summary>
+    private sealed partial class DraftsDialogContext
+    {
+        public ListBox list = null!;
+        public TextBlock feedback = null!;
+        public MainWindow ue = null!;
+        public Window dialog = null!;
+        public string root = "", recovery = "";
+        public string? active;
+    }
+}
