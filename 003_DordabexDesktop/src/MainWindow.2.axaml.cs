@@ -102,12 +102,20 @@ public sealed partial class MainWindow : Window
         // Resetting ItemsSource clears the selection, so the selected ids are captured first and
         // reapplied afterwards.
         var selected = pages.SelectedItems!.OfType<DocumentPage>().Select(p => p.Id).ToArray();
-        pages.ItemsSource = null; pages.ItemsSource = document.Pages;
-        if (id is null)
-            foreach (var page in document.Pages.Where(p => selected.Contains(p.Id) && (pages.SelectedItem as DocumentPage)?.Id != p.Id))
-                pages.SelectedItems!.Add(page);
-        else if (document.Pages.FirstOrDefault(p => p.Id == id) is { } selectedPage)
-            pages.SelectedItem = selectedPage;
+        // The selection events of the reset only refresh the summary; the preview is scheduled
+        // once at the end, and a preview scan on show stays.
+        suppressSelectionEvents = true;
+        try
+        {
+            pages.ItemsSource = null; pages.ItemsSource = document.Pages;
+            if (id is null)
+                foreach (var page in document.Pages.Where(p => selected.Contains(p.Id) && (pages.SelectedItem as DocumentPage)?.Id != p.Id))
+                    pages.SelectedItems!.Add(page);
+            else if (document.Pages.FirstOrDefault(p => p.Id == id) is { } selectedPage)
+                pages.SelectedItem = selectedPage;
+        }
+        finally { suppressSelectionEvents = false; }
+        SchedulePreview();
         Title = "Листовод.Сканер — " + Path.GetFileName(document.DirectoryPath);
         // The selected index is zero-based. With index 0 of 3 pages, the label shows "Страница 1 из 3".
         index.Text = document.Pages.Count == 0 ? "Нет страниц" : $"Страница {Math.Max(0, pages.SelectedIndex) + 1} из {document.Pages.Count}";

@@ -106,7 +106,9 @@ public sealed partial class MainWindow : Window
         left.Children.Add(scanChoice);
         var scanButtons = new StackPanel { Spacing = 6 };
         var scan = IconButton("Сканировать", "scan", Scan); scan.Classes.Add("primary"); scan.MinHeight = 38; ToolTip.SetTip(scan, "Каждый лист сразу сохраняется в выбранную папку и добавляется в список справа. Следующее сканирование продолжит документ.");
-        scanButtons.Children.Add(scan); var settings = IconButton("Настройки сканера", "settings", ShowAdvancedSettings); settings.Classes.Add("toolbar"); scanButtons.Children.Add(settings);
+        scanButtons.Children.Add(scan);
+        var previewScan = IconButton("Предпросмотр со стекла", "preview", () => StartScan(true)); previewScan.Classes.Add("toolbar"); scanButtons.Children.Add(previewScan);
+        var settings = IconButton("Настройки сканера", "settings", ShowAdvancedSettings); settings.Classes.Add("toolbar"); scanButtons.Children.Add(settings);
         Grid.SetRow(scanButtons, 2); left.Children.Add(scanButtons);
 
         var editing = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, Margin = new(0, 0, 0, 6) };
