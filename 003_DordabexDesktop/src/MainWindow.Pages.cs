@@ -149,7 +149,7 @@ public sealed partial class MainWindow : Window
         return true;
     }
 
-    private Task Edit(PageEdit edit) =>
+    internal Task Edit(PageEdit edit) =>
         EditSelected("Обрабатываем страницы…", async (id, token) => Replace(id, await engine.EditAsync(document.GetCurrentPath(id), edit, null, token)));
 
     private Task Crop()
@@ -210,7 +210,7 @@ public sealed partial class MainWindow : Window
     /// Adds every page of each file (an image, each frame of a TIFF, each page of a PDF) and saves
     /// each like a scanned sheet. Files that cannot be read are named in the status line.
     /// </summary>
-    private async Task ImportFilesAsync(IEnumerable<string> paths)
+    internal async Task ImportFilesAsync(IEnumerable<string> paths)
     {
         var files = paths.ToArray();
         if (files.Length == 0 || operation is not null || previewOnly) return;
