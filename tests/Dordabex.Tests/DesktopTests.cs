@@ -2,7 +2,13 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Dordabex.Engine;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using Dordabex.Core;
 using Dordabex.Desktop;
 
@@ -43,7 +49,9 @@ public sealed class DesktopTests : IDisposable
 
     private static Button Button(Window window, string name) => Find<Button>(window, b => AutomationProperties.GetName(b) == name || b.Content as string == name);
 
-    private static string Status(Window window) => Find<TextBlock>(window, t => t.Classes.Contains("caption") && t.Parent is Grid { ColumnDefinitions.Count: 4 }).Text ?? "";
+    /// <summary>The status line: the footer's text, beside its "Стоп" button.</summary>
+    private static string Status(Window window) =>
+        Find<Grid>(window, g => g.Children.OfType<Button>().Any(b => b.Content as string == "Стоп")).Children.OfType<TextBlock>().First().Text ?? "";
 
     [Fact]
     public async Task WindowStartsWithItsWorkspaceAndThePageList()
@@ -56,5 +64,96 @@ public sealed class DesktopTests : IDisposable
         Assert.Equal("Pro · 300 ₽", badge);
         Assert.DoesNotContain("Ошибка", status);
         Assert.True(File.Exists(File.ReadAllText(Path.Combine(Home, "current.txt")) + "/manifest.json"));
+    }
+
+    private static T Named<T>(Window window, string name) where T : Control => Find<T>(window, c => AutomationProperties.GetName(c) == name);
+
+    private DocumentSession Current() => DocumentSession.Open(File.ReadAllText(Path.Combine(Home, "current.txt")));
+
+    [Fact]
+    public async Task ClosingKeepsTheSettingsAndTheThemeAndReopeningRestoresThem()
+    {
+        await OnWindow(window =>
+        {
+            Named<TextBox>(window, "Шаблон имени файла").Text = "Договор_<####>";
+            Named<ComboBox>(window, "Тема оформления").SelectedIndex = 2;
+            return Task.FromResult(0);
+        });
+        var (template, theme) = await OnWindow(window => Task.FromResult((Named<TextBox>(window, "Шаблон имени файла").Text, Named<ComboBox>(window, "Тема оформления").SelectedIndex)));
+        Assert.Equal(("Договор_<####>", 2), (template, theme));
+        Assert.Equal("Договор_<####>", new SettingsStore(Path.Combine(Home, "settings.json")).Load()["current"].FilenameTemplate);
+    }
+
+    [Fact]
+    public async Task OpenOptionOpensThatDocumentAndAnUnverifiedLicenceKeepsTheFreeVersion()
+    {
+        var folder = Path.Combine(root, Guid.NewGuid().ToString("N"));
+        var document = DocumentSession.Create(folder);
+        document.AddFromFile(Pages.Draw(Path.Combine(root, "page.png"), 20, 30, 100, (_, _) => Pages.White), "Договор", 20, 30, 100, 100);
+        Directory.CreateDirectory(Home);
+        File.WriteAllText(Path.Combine(Home, "license.txt"), "LV1.bm90IGEga2V5.c2lnbmF0dXJl");
+        var (count, badge, status) = await OnWindow(window => Task.FromResult((Find<ListBox>(window, _ => true).ItemCount, Button(window, "Pro · 300 ₽").Content as string, Status(window))), folder);
+        Assert.Equal((1, "Pro · 300 ₽"), (count, badge));
+        Assert.StartsWith("Ключ не подтверждён", status);
+        Assert.Equal(Path.GetFullPath(folder), File.ReadAllText(Path.Combine(Home, "current.txt")));
+    }
+
+    [Fact]
+    public async Task ImportedFilesAddEveryPageAndSaveEachAsANumberedSheet()
+    {
+        var output = Directory.CreateDirectory(Path.Combine(root, "out")).FullName;
+        Directory.CreateDirectory(Home);
+        new SettingsStore(Path.Combine(Home, "settings.json")).Save("current", new ScanSettings { OutputFolder = output, Format = ExportFormat.Png, FilenameTemplate = "Лист_<###>", NextNumber = 5 });
+        var png = Pages.Draw(Path.Combine(root, "one.png"), 60, 80, 100, (_, _) => Pages.Red);
+        var tiff = Path.Combine(root, "two.tiff");
+        using (var frames = new Image<Rgb24>(60, 80, Pages.Blue))
+        {
+            frames.Frames.AddFrame(new Image<Rgb24>(60, 80, Pages.Red).Frames.RootFrame);
+            frames.Save(tiff);
+        }
+        var pdf = Path.Combine(root, "two.pdf");
+        using (var document = new PdfDocument())
+        {
+            for (var i = 0; i < 2; i++) XGraphics.FromPdfPage(document.AddPage()).DrawRectangle(XBrushes.Black, 50, 50, 100, 100);
+            document.Save(pdf);
+        }
+        var notes = Path.Combine(root, "notes.txt");
+        File.WriteAllText(notes, "not an image");
+
+        var (status, next) = await OnWindow(async window =>
+        {
+            await window.ImportFilesAsync([png, tiff, pdf, notes]);
+            return (Status(window), Named<NumericUpDown>(window, "Следующий №").Value);
+        });
+        Assert.Equal("Добавлено страниц: 5. Не удалось прочитать: notes.txt.", status);
+        Assert.Equal(10, next);
+        var pages = Current().Pages;
+        Assert.Equal(5, pages.Count);
+        var entries = new CapturedFileStore(Current()).Entries();
+        Assert.Equal(Enumerable.Range(5, 5).Select(n => Path.Combine(output, $"Лист_{n:000}.png")), entries.Select(e => e.Path));
+        Assert.Equal(pages.Select(p => p.Id), entries.Select(e => e.PageId));
+        Assert.All(entries, e => Assert.Equal(CapturedFileStore.Sha256(e.Path), e.Sha256));
+        Assert.Equal([5, 6, 7, 8, 9], entries.Select(e => e.Number));
+    }
+
+    [Fact]
+    public async Task AnEditChangesTheSelectedPageAndUndoAndRedoSwapItBack()
+    {
+        var folder = Path.Combine(root, Guid.NewGuid().ToString("N"));
+        DocumentSession.Create(folder).AddFromFile(Pages.Draw(Path.Combine(root, "wide.png"), 40, 20, 100, (_, _) => Pages.Red), "Лист 1", 40, 20, 100, 100);
+        var sizes = await OnWindow(async window =>
+        {
+            Find<ListBox>(window, _ => true).SelectedIndex = 0;
+            var seen = new List<(int, int)>();
+            void Note() => seen.Add(Current().Pages[0] is var p ? (p.PixelWidth, p.PixelHeight) : default);
+            await window.Edit(PageEdit.RotateRight);
+            Note();
+            Button(window, "Отменить").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+            Note();
+            Button(window, "Повторить").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+            Note();
+            return seen;
+        }, folder);
+        Assert.Equal([(20, 40), (40, 20), (20, 40)], sizes);
     }
 }

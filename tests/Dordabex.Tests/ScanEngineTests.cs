@@ -166,4 +166,49 @@ public sealed class ScanEngineTests : IDisposable
         Assert.Contains("Сканирование", text);
         Assert.Contains("Invoice", text);
     }
+
+    [Fact]
+    public async Task ManualDuplexInterleavesTheFrontsWithTheReversedBacks()
+    {
+        var document = DocumentSession.Create(Path.Combine(root, "duplex"));
+        var saved = new List<Guid>();
+        var settings = new ScanSettings { DeviceKey = StandInKey, Source = ScanSource.Feeder };
+        var done = await ManualDuplexCapture.RunAsync(document, token => engine.ScanAsync(settings, false, 0, token),
+            (fronts, _) =>
+            {
+                Assert.Equal(3, fronts);
+                UseStandIn(Paper("backs", 3));
+                return Task.FromResult<bool?>(true);
+            },
+            id => { saved.Add(id); return Task.CompletedTask; });
+        Assert.True(done);
+        Assert.Equal([saved[0], saved[5], saved[1], saved[4], saved[2], saved[3]], document.Pages.Select(p => p.Id));
+
+        UseStandIn(Paper("too-few", 2));
+        var refused = await Assert.ThrowsAsync<IOException>(() => ManualDuplexCapture.RunAsync(document, token => engine.ScanAsync(settings, false, 0, token),
+            (_, _) =>
+            {
+                UseStandIn(Paper("one-back", 1));
+                return Task.FromResult<bool?>(false);
+            }, _ => Task.CompletedTask));
+        Assert.StartsWith("Оборотов меньше", refused.Message);
+        Assert.Equal(9, document.Pages.Count);
+    }
+
+    [Fact]
+    public async Task TwoScannedSidesMakeOneA4SheetAndMarginsWithoutRoomAreRefused()
+    {
+        var document = DocumentSession.Create(Path.Combine(root, "identity"));
+        var flatbed = new ScanSettings { DeviceKey = StandInKey, Source = ScanSource.Flatbed, Dpi = 300 };
+        var sides = new List<string>();
+        for (var side = 0; side < 2; side++)
+            foreach (var page in await All(engine.ScanAsync(flatbed, false, 0)))
+                sides.Add(document.GetCurrentPath(document.AddFromFile(page.Path, $"Сторона {side + 1}", page.Width, page.Height, page.DpiX, page.DpiY).Id));
+        var sheet = await engine.ComposeSheetAsync(sides[0], sides[1], horizontal: false, reduceToFit: false, dpi: 200, marginMm: 10, gapMm: 10);
+        var added = document.AddFromFile(sheet.Path, "Копия удостоверения", sheet.Width, sheet.Height, sheet.DpiX, sheet.DpiY);
+        Assert.Equal((3, 1654, 2339, 200.0), (document.Pages.Count, added.PixelWidth, added.PixelHeight, added.DpiX));
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => engine.ComposeSheetAsync(sides[0], sides[1], false, true, 200, 105, 0));
+        Assert.StartsWith("Заданные поля не оставляют места на странице А4.", refused.Message);
+    }
 }
