@@ -117,6 +117,7 @@ public sealed partial class MainWindow : Window
 
         RestoreWorkspaceSettings();
         Guard(LoadLicense);
+        Guard(UpdateCloudControls);
         RefreshPages();
         UpdatePaperHint();
         if (problem is not null) status.Text = problem;
