@@ -15,7 +15,7 @@ public static class DraftCleanup
     /// One journal entry records the external saved copy of one page: its absolute path, SHA-256
     /// hex digest and page number.
     /// </summary>
-    private sealed record CapturedEntry(
+    public sealed record CapturedEntry(
         [property: JsonPropertyName("pageId")] Guid PageId,
         [property: JsonPropertyName("path")] string Path,
         [property: JsonPropertyName("sha256")] string Sha256,
@@ -24,7 +24,7 @@ public static class DraftCleanup
     /// <summary>
     /// Only version 1 of the journal is accepted.
     /// </summary>
-    private sealed record SidecarModel(
+    public sealed record SidecarModel(
         [property: JsonPropertyName("version")] int Version,
         [property: JsonPropertyName("entries")] List<CapturedEntry> Entries);
 

@@ -1,31 +1,22 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Dordabex.Core;
+using Dordabex.Engine;
 
 namespace Dordabex.Desktop;
 
 /// <summary>
 /// The document's record of its pages' copies in the output folder: captured-files.json beside the
 /// manifest, {version: 1, entries: [{pageId, path, sha256, number}]}. DraftCleanup reads it to prove
-/// that a draft is saved. It is read anew on every call, so several stores of one document agree.
+/// that a draft is saved, and its records are the ones written here. It is read anew on every call,
+/// so several stores of one document agree.
 /// </summary>
 internal sealed class CapturedFileStore(DocumentSession document)
 {
-    internal sealed record Entry(
-        [property: JsonPropertyName("pageId")] Guid PageId,
-        [property: JsonPropertyName("path")] string Path,
-        [property: JsonPropertyName("sha256")] string Sha256,
-        [property: JsonPropertyName("number")] int Number);
-
-    private sealed record Journal(
-        [property: JsonPropertyName("version")] int Version,
-        [property: JsonPropertyName("entries")] List<Entry> Entries);
-
     private string FilePath => Path.Combine(document.DirectoryPath, "captured-files.json");
 
-    public IReadOnlyList<Entry> Entries() => File.Exists(FilePath)
-        ? JsonSerializer.Deserialize<Journal>(File.ReadAllText(FilePath)) is { Version: 1, Entries: { } entries } ? entries : throw new InvalidDataException("Неизвестный формат журнала сохранённых файлов.")
+    public IReadOnlyList<DraftCleanup.CapturedEntry> Entries() => File.Exists(FilePath)
+        ? JsonSerializer.Deserialize<DraftCleanup.SidecarModel>(File.ReadAllText(FilePath)) is { Version: 1, Entries: { } entries } ? entries : throw new InvalidDataException("Неизвестный формат журнала сохранённых файлов.")
         : [];
 
     /// <summary>The page's saved copy, while it exists.</summary>
@@ -41,8 +32,8 @@ internal sealed class CapturedFileStore(DocumentSession document)
     public void Record(IReadOnlyCollection<Guid> ids, string path, int number)
     {
         var (full, hash) = (Path.GetFullPath(path), Sha256(path));
-        var entries = Entries().Where(e => !ids.Contains(e.PageId)).Concat(ids.Select(id => new Entry(id, full, hash, number))).ToList();
-        StoreFile.Write(FilePath, JsonSerializer.Serialize(new Journal(1, entries)));
+        var entries = Entries().Where(e => !ids.Contains(e.PageId)).Concat(ids.Select(id => new DraftCleanup.CapturedEntry(id, full, hash, number))).ToList();
+        StoreFile.Write(FilePath, JsonSerializer.Serialize(new DraftCleanup.SidecarModel(1, entries)));
     }
 
     public static string Sha256(string path)
