@@ -159,7 +159,8 @@ namespace NAPS2.Pdf
         {
             public int Width => width;
             public int Height => height;
-            public string Name => "jpeg";
+            // The PDF takes images of one name as one image, so each page's JPEG has its own.
+            public string Name { get; } = "jpeg-" + Guid.NewGuid().ToString("N");
             public bool Transparent => false;
             public void SaveAsJpeg(MemoryStream ms) => ms.Write(jpeg);
             public void SaveAsPdfBitmap(MemoryStream ms) => throw new NotSupportedException();

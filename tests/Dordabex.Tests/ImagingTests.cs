@@ -1,6 +1,8 @@
 using Dordabex.Engine;
 using NAPS2.Images;
+using NAPS2.ImportExport;
 using NAPS2.Scan;
+using NAPS2.Util;
 using PdfSharpCore.Pdf.IO;
 
 namespace Dordabex.Tests;
@@ -32,6 +34,19 @@ public sealed class ImagingTests : IDisposable
         using (var page = await PdfPreparation.ImportAsync(context, text, compress: true))
         using (var image = page.Render())
             Assert.Equal((600, 300, 300f, ImagePixelFormat.BW1), (image.Width, image.Height, image.HorizontalResolution, image.UpdateLogicalPixelFormat()));
+
+        // Compressed pages reach the PDF as JPEG: each must keep its own picture.
+        var swapped = Pages.Draw(File("swapped.png"), 600, 300, 300, (x, y) => x < 300 ? Pages.Blue : Pages.Red);
+        await BoundedPdfExporter.ExportAsync(context, [colour, swapped], File("compressed.pdf"), compress: true);
+        var left = new List<bool>();
+        await foreach (var page in new ImageImporter(context).Import(File("compressed.pdf"), null, new ProgressHandler(null, default)))
+        {
+            using (page) using (var image = page.Render()) image.Save(File("rendered.png"), ImageFileFormat.Png);
+            using var rendered = Pages.Read(File("rendered.png"));
+            var pixel = rendered[rendered.Width / 4, rendered.Height / 2];
+            left.Add(pixel.R > pixel.B);
+        }
+        Assert.Equal([true, false], left);
     }
 
     [Fact]
