@@ -177,13 +177,19 @@ public sealed partial class MainWindow : Window
         return false;
     });
 
-    /// <summary>Moves the selected pages one place; the pages keep their order among themselves.</summary>
+    /// <summary>
+    /// Moves the selected pages one place as a block, in one undo step; the pages keep their order
+    /// among themselves, and a block already at that end stays put.
+    /// </summary>
     private void Move(int delta) => Guard(() =>
     {
         if (operation is not null || isDragging) return;
         var ids = Selected();
         if (ids.Length == 0) throw new ArgumentException("Выберите страницы в списке справа.");
-        foreach (var id in delta < 0 ? ids : ids.Reverse()) document.Move(id, delta);
+        var order = document.Pages.Select(p => p.Id).ToList();
+        var (first, last) = (order.IndexOf(ids[0]), order.IndexOf(ids[^1]));
+        if (delta < 0 && first > 0) document.MoveBefore(ids, order[first - 1]);
+        else if (delta > 0 && last < order.Count - 1) document.MoveBefore(ids, last + 2 < order.Count ? order[last + 2] : null);
         RefreshPages();
     });
 

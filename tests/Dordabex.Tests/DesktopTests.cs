@@ -156,4 +156,30 @@ public sealed class DesktopTests : IDisposable
         }, folder);
         Assert.Equal([(20, 40), (40, 20), (20, 40)], sizes);
     }
+
+    [Fact]
+    public async Task SelectedPagesMoveAsABlockInOneUndoStepAndStayPutAtTheEdge()
+    {
+        var folder = Path.Combine(root, Guid.NewGuid().ToString("N"));
+        var document = DocumentSession.Create(folder);
+        foreach (var name in new[] { "a", "b", "c", "d" })
+            document.AddFromFile(Pages.Draw(Path.Combine(root, name + ".png"), 20, 30, 100, (_, _) => Pages.White), name, 20, 30, 100, 100);
+        var orders = await OnWindow(window =>
+        {
+            var list = Find<ListBox>(window, _ => true);
+            list.SelectedItems!.Add(list.Items[0]);
+            list.SelectedItems.Add(list.Items[1]);
+            var seen = new List<string>();
+            void Press(string name)
+            {
+                Button(window, name).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+                seen.Add(string.Concat(Current().Pages.Select(p => p.Name)) + (Button(window, "Отменить").IsEnabled ? "+" : ""));
+            }
+            Press("Переместить выше");
+            Press("Переместить ниже");
+            Press("Отменить");
+            return Task.FromResult(seen);
+        }, folder);
+        Assert.Equal(["abcd", "cabd+", "abcd"], orders);
+    }
 }
