@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
         Title = "Листовод.Сканер — " + Path.GetFileName(document.DirectoryPath);
         // The selected index is zero-based. With index 0 of 3 pages, the label shows "Страница 1 из 3".
         index.Text = document.Pages.Count == 0 ? "Нет страниц" : $"Страница {Math.Max(0, pages.SelectedIndex) + 1} из {document.Pages.Count}";
-        UpdateDocumentActions();
+        RefreshDocumentSelectionSummary();
     }
 
     private static string DraftName(DraftCandidate candidate)

@@ -115,6 +115,8 @@ public sealed partial class MainWindow : Window
     {
         const int width=210,height=297;
         fullArea.IsChecked=false;
+        // A frame drawn on a preview belongs to the old area, so the scan takes the whole A4 area.
+        crop=null;cropBorder.IsVisible=false;
         this.width.Value=width;
         this.height.Value=height;
         status.Text="Захват ограничен областью A4, 210 × 297 мм.";

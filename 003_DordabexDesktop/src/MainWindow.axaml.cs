@@ -73,7 +73,8 @@ public sealed partial class MainWindow : Window
             {
                 var removed = await Task.Run(() => DraftCleanup.ArchiveEmpty(root, recovery, active));
                 feedback.Text = removed == 0 ? "Пустых документов не найдено." : $"Перенесено пустых документов: {removed}.";
-                if (removed > 0) dialog.Close();
+                // The Closing guard refuses while editing is set, so it is cleared first.
+                if (removed > 0) { editing = false; dialog.Close(); }
             }
             catch (Exception exception)
             {

@@ -49,6 +49,8 @@ public sealed class DesktopTests : IDisposable
 
     private static Button Button(Window window, string name) => Find<Button>(window, b => AutomationProperties.GetName(b) == name || b.Content as string == name);
 
+    private static void Click(Window window, string name) => Button(window, name).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+
     /// <summary>The status line: the footer's text, beside its "Стоп" button.</summary>
     private static string Status(Window window) =>
         Find<Grid>(window, g => g.Children.OfType<Button>().Any(b => b.Content as string == "Стоп")).Children.OfType<TextBlock>().First().Text ?? "";
@@ -137,6 +139,59 @@ public sealed class DesktopTests : IDisposable
     }
 
     [Fact]
+    public async Task TheSaveSummaryCountsThePagesOfTheOpenDocument()
+    {
+        var folder = Path.Combine(root, Guid.NewGuid().ToString("N"));
+        var document = DocumentSession.Create(folder);
+        for (var i = 0; i < 3; i++)
+            document.AddFromFile(Pages.Draw(Path.Combine(root, $"{i}.png"), 20, 30, 100, (_, _) => Pages.White), $"Лист {i}", 20, 30, 100, 100);
+        var summaries = await OnWindow(window =>
+        {
+            string Summary() => Find<TextBlock>(window, t => t.Text?.Contains(" · страниц: ") == true).Text!;
+            var opened = Summary();
+            Click(window, "Сбросить список страниц");
+            return Task.FromResult((opened, Summary()));
+        }, folder);
+        Assert.Equal(("Один PDF · страниц: 3", "Один PDF · страниц: 0"), summaries);
+    }
+
+    /// <summary>The dialog of that title that the window has open, once it shows.</summary>
+    private static async Task<Window> Dialog(Window owner, string title)
+    {
+        for (var i = 0; i < 500; i++, await Task.Delay(10))
+            if (owner.OwnedWindows.FirstOrDefault(w => w.Title == title) is { } dialog) return dialog;
+        throw new TimeoutException(title);
+    }
+
+    [Fact]
+    public async Task RemovingEmptyDraftsClosesTheDraftsDialogAndFindingNoneKeepsItOpen()
+    {
+        foreach (var id in new[] { "a", "b" })
+            foreach (var file in Directory.GetFiles(DocumentSession.Create(Path.Combine(Home, "documents", id + new string('0', 31))).DirectoryPath))
+                File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddDays(-31));
+        var results = await OnWindow(async window =>
+        {
+            var seen = new List<(bool, string?)>();
+            for (var run = 0; run < 2; run++)
+            {
+                Click(window, "Открыть");
+                Click(await Dialog(window, "Последние документы"), "Черновики…");
+                var drafts = await Dialog(window, "Черновики и восстановление");
+                var feedback = Find<TextBlock>(drafts, t => Grid.GetRow(t) == 2);
+                var before = feedback.Text;
+                Click(drafts, "Убрать пустые");
+                Click(await Dialog(window, "Убрать пустые документы?"), "Продолжить");
+                for (var i = 0; i < 500 && feedback.Text == before; i++) await Task.Delay(10);
+                seen.Add((drafts.IsVisible, feedback.Text));
+                if (drafts.IsVisible) drafts.Close();
+            }
+            return seen;
+        });
+        Assert.Equal([(false, "Перенесено пустых документов: 2."), (true, "Пустых документов не найдено.")], results);
+        Assert.Equal(2, Directory.GetDirectories(Path.Combine(Home, "recovery")).Length);
+    }
+
+    [Fact]
     public async Task AnEditChangesTheSelectedPageAndUndoAndRedoSwapItBack()
     {
         var folder = Path.Combine(root, Guid.NewGuid().ToString("N"));
@@ -148,9 +203,9 @@ public sealed class DesktopTests : IDisposable
             void Note() => seen.Add(Current().Pages[0] is var p ? (p.PixelWidth, p.PixelHeight) : default);
             await window.Edit(PageEdit.RotateRight);
             Note();
-            Button(window, "Отменить").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+            Click(window, "Отменить");
             Note();
-            Button(window, "Повторить").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+            Click(window, "Повторить");
             Note();
             return seen;
         }, folder);
@@ -172,7 +227,7 @@ public sealed class DesktopTests : IDisposable
             var seen = new List<string>();
             void Press(string name)
             {
-                Button(window, name).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+                Click(window, name);
                 seen.Add(string.Concat(Current().Pages.Select(p => p.Name)) + (Button(window, "Отменить").IsEnabled ? "+" : ""));
             }
             Press("Переместить выше");
