@@ -146,7 +146,8 @@ internal sealed class LocalOcrEngine : IOcrEngine
             var words = ImmutableList.CreateBuilder<OcrResultElement>();
             var lines = ImmutableList.CreateBuilder<OcrResultElement>();
             foreach (var line in document.Descendants()
-                .Where(e => HasClass(e, "ocr_line") || HasClass(e, "ocr_header")))
+                .Where(e => HasClass(e, "ocr_line") || HasClass(e, "ocr_header")
+                    || HasClass(e, "ocr_caption") || HasClass(e, "ocr_textfloat")))
             {
                 var lineBounds = TesseractBox(line);
                 var lineWords = line.Descendants()

@@ -128,10 +128,10 @@ public sealed class ScanEngineTests : IDisposable
         await Assert.ThrowsAsync<ArgumentException>(() => engine.EditAsync(path, PageEdit.Crop, null));
     }
 
-    /// <summary>A page with known Russian and English words, rendered from a PDF by the importer.</summary>
-    private async Task<AcquiredPage> TextPage()
+    /// <summary>A page with known Russian and English words, rendered from a PDF by the importer; with a caption, also a picture with that caption under it.</summary>
+    private async Task<AcquiredPage> TextPage(string? caption = null)
     {
-        var pdf = Path.Combine(root, "words.pdf");
+        var pdf = Path.Combine(root, $"words{caption?.Length}.pdf");
         using (var document = new PdfDocument())
         {
             var page = document.AddPage();
@@ -139,6 +139,11 @@ public sealed class ScanEngineTests : IDisposable
             var font = new XFont("DejaVu Sans", 28, XFontStyle.Regular, new XPdfFontOptions(PdfFontEncoding.Unicode));
             graphics.DrawString("Сканирование документов", font, XBrushes.Black, 60, 120);
             graphics.DrawString("Invoice number 2026", font, XBrushes.Black, 60, 200);
+            if (caption != null)
+            {
+                graphics.DrawRectangle(XBrushes.Black, 60, 300, 460, 240);
+                graphics.DrawString(caption, font, XBrushes.Black, 60, 580);
+            }
             document.Save(pdf);
         }
         return Assert.Single(await All(engine.ImportAsync(pdf)));
@@ -152,6 +157,8 @@ public sealed class ScanEngineTests : IDisposable
         Assert.Contains("Сканирование документов", text);
         Assert.Contains("Invoice number 2026", text);
         await Assert.ThrowsAsync<ArgumentException>(() => engine.RecognizeAsync(page.Path, "deu"));
+        // The engine tags a caption's line apart from the body's; its words are read all the same.
+        Assert.Contains("Figure 1. Scanner", await engine.RecognizeAsync((await TextPage("Figure 1. Scanner")).Path, "eng"));
     }
 
     [Fact]
