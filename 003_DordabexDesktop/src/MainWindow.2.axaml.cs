@@ -93,8 +93,8 @@ public sealed partial class MainWindow : Window
             // Each page gets its own target. targets needs at least as many entries as ids, and
             // existing files are never overwritten.
             await SaveExportAsync(document, [ids[i]], targets[i], settings, ct, false, false);
-            await Dispatcher.UIThread.InvokeAsync(() => dialog.Close(true));
         }
+        await Dispatcher.UIThread.InvokeAsync(() => dialog.Close(true));
     }
 
     private void RefreshPages(Guid? id = null)

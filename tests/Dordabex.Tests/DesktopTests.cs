@@ -192,6 +192,38 @@ public sealed class DesktopTests : IDisposable
     }
 
     [Fact]
+    public async Task RefreshingTheScannersListsAndSelectsTheFoundOne()
+    {
+        ScanEngineTests.UseStandIn(root);
+        var (device, status) = await OnWindow(async window =>
+        {
+            Click(window, "Настройки сканера");
+            Click(await Dialog(window, "Настройки сканера"), "Обновить список сканеров");
+            for (var i = 0; i < 1000 && !Status(window).StartsWith("Сканеры"); i++) await Task.Delay(10);
+            return ((Find<ComboBox>(window, c => c.ItemTemplate is not null).SelectedItem as ScannerSource)?.Key, Status(window));
+        });
+        Assert.Equal((ScanEngineTests.StandInKey, "Сканеры готовы. Выберите устройство и начните сканирование."), (device, status));
+    }
+
+    [Fact]
+    public async Task ThePreviewZoomsInAndBackOutButNotBelowTheFit()
+    {
+        var widths = await OnWindow(window =>
+        {
+            var preview = (Control)Find<ScrollViewer>(window, v => v.Content is Grid).Content!;
+            var seen = new List<double>();
+            foreach (var button in new[] { "Увеличить масштаб", "Увеличить масштаб", "Уменьшить масштаб", "Уменьшить масштаб", "Уменьшить масштаб" })
+            {
+                Click(window, button);
+                seen.Add(preview.Width);
+            }
+            return Task.FromResult(seen);
+        });
+        var fit = widths[^1];
+        Assert.Equal([1.5 * fit, 2.25 * fit, 1.5 * fit, fit, fit], widths);
+    }
+
+    [Fact]
     public async Task AnEditChangesTheSelectedPageAndUndoAndRedoSwapItBack()
     {
         var folder = Path.Combine(root, Guid.NewGuid().ToString("N"));
