@@ -1,5 +1,5 @@
 // Stand-in scanner for machines without a TWAIN scanner. It speaks the protocol of the scanner
-// worker (004_DordabexScanning): one JSON request line on standard input, which stays open while it
+// worker (Dordabex.Scanning): one JSON request line on standard input, which stays open while it
 // works ("cancel" or closing it stops the scan), then on standard output one JSON line per device,
 // the caps object, or one line per scanned page; a failure ends with exit code 1 and its message on
 // standard error. Its paper is the image files of the folder named by STANDIN_SCANNER_PAPER, sorted
