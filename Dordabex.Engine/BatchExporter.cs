@@ -39,7 +39,6 @@ public static class BatchExporter
         var validationSettings = settings with { Format = ExportFormat.Pdf };
         validationSettings.Validate();
 
-        // Fail-fast: Output folder must exist
         if (string.IsNullOrWhiteSpace(settings.OutputFolder))
             throw new ArgumentException("Папка для экспорта не указана.", nameof(settings));
 
@@ -47,11 +46,10 @@ public static class BatchExporter
         if (!Directory.Exists(expectedOutputDir))
             throw new DirectoryNotFoundException($"Папка для экспорта не существует: {expectedOutputDir}");
 
-        // CRITICAL: Reject reparse points (symlinks/junctions) in output and session paths
+        // Reparse points (symlinks, junctions) are rejected in the output and session paths.
         CheckNoLinks(expectedOutputDir);
         CheckNoLinks(session.DirectoryPath);
 
-        // Phase 1: Structural Validation & Normalization
         var normalizedGroups = new (int Number, Guid[] PageIds)[groups.Count];
         for (int i = 0; i < groups.Count; i++)
         {
@@ -69,13 +67,9 @@ public static class BatchExporter
             normalizedGroups[i] = (g.Number, g.PageIds.ToArray());
         }
 
-        // Path Guardrails
-        var expectedOutput = Path.GetFullPath(expectedOutputDir);
-        var sessionDir = Path.GetFullPath(session.DirectoryPath);
-
         // The check runs both ways: output inside the session folder, or the session folder inside
         // the output, are both rejected.
-        if (PathsConflict(expectedOutput, sessionDir))
+        if (PathsConflict(expectedOutputDir, session.DirectoryPath))
             throw new InvalidOperationException("Папка вывода конфликтует с рабочей папкой сессии (защита исходных данных).");
 
         var sessionPagesById = new Dictionary<Guid, DocumentPage>();
@@ -90,11 +84,10 @@ public static class BatchExporter
                 throw new FileNotFoundException($"Файл страницы сессии не найден: {currentPath}", currentPath);
 
             var pageDir = Path.GetDirectoryName(Path.GetFullPath(currentPath));
-            if (!string.IsNullOrEmpty(pageDir) && PathsConflict(expectedOutput, pageDir))
+            if (!string.IsNullOrEmpty(pageDir) && PathsConflict(expectedOutputDir, pageDir))
                 throw new InvalidOperationException("Папка вывода конфликтует с хранилищем страниц сессии.");
         }
 
-        // Phase 2: Global Deduplication
         var exportedPageIds = new HashSet<Guid>();
         // Duplicates are checked across the whole batch, not just within one group.
         foreach (var (number, pageIds) in normalizedGroups)
@@ -112,13 +105,11 @@ public static class BatchExporter
             }
         }
 
-        // Phase 3: Deterministic Path Preview & Collision Deduplication
         var resolved = new List<string>(normalizedGroups.Length);
         var resolvedCanonicalPaths = new HashSet<string>(PathComparer);
 
         for (int i = 0; i < normalizedGroups.Length; i++)
         {
-            // Deterministic Autonumber Progression
             long pathPreviewNumber = (long)settings.NextNumber + i;
             if (pathPreviewNumber > 999999999)
                 throw new ArgumentOutOfRangeException(nameof(settings), $"Превышен максимальный номер документа (999999999).");
@@ -127,9 +118,9 @@ public static class BatchExporter
             var groupSettings = validationSettings with { NextNumber = (int)pathPreviewNumber };
             // Every group shares one exportTime, so only the number tells the names apart.
             var filename = groupSettings.NextFilename(exportTime);
-            var destPath = Path.GetFullPath(Path.Combine(expectedOutput, filename));
+            var destPath = Path.GetFullPath(Path.Combine(expectedOutputDir, filename));
 
-            // CRITICAL: Reject reparse points in the destination path or any parent directory
+            // Reparse points in the destination path or any parent directory are rejected.
             CheckNoLinks(destPath);
 
             // Reserve early in resolvedCanonicalPaths to catch same-batch duplicates
@@ -185,7 +176,7 @@ public static class BatchExporter
             groupSnapshots[i] = new BatchGroup(g.Number, g.PageIds?.ToArray() ?? Array.Empty<Guid>());
         }
 
-        // STEP 1: Pure reservation & validation of output paths
+        // Every output path is checked and planned before anything is written.
         var plannedPaths = PreviewFiles(session, groupSnapshots, settings, fixedExportTime);
 
         if (groupSnapshots.Length == 0)
@@ -199,10 +190,7 @@ public static class BatchExporter
         {
             var group = groupSnapshots[i];
 
-            // STEP 3: Pin the destination path in advance
             var destination = plannedPaths[i];
-
-            // STEP 2: Deterministic filename reservation (isolated immutable context)
             var groupSettings = pdfSettings with { NextNumber = settings.NextNumber + i };
 
             // Cancellation is checked before each group. Files already written are kept and
@@ -247,12 +235,9 @@ public static class BatchExporter
         if (string.Equals(parent, child, PathComparison))
             return true;
 
-        var normalizedParent = parent;
-        var normalizedChild = child;
-
         // Ensure complete path segment boundary (no sibling prefix collisions like /tmp/export vs /tmp/export2)
-        return normalizedChild.StartsWith(normalizedParent + Path.DirectorySeparatorChar, PathComparison) ||
-               normalizedChild.StartsWith(normalizedParent + Path.AltDirectorySeparatorChar, PathComparison);
+        return child.StartsWith(parent + Path.DirectorySeparatorChar, PathComparison) ||
+               child.StartsWith(parent + Path.AltDirectorySeparatorChar, PathComparison);
     }
 
     /// <summary>

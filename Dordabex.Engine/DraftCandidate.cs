@@ -1,4 +1,3 @@
-// ── draft storage ─────────────────────────────────────────────────────────────
 namespace Dordabex.Engine;
 /// <summary>
 /// Describes one draft folder; CanArchive and Reason drive archiving decisions.
