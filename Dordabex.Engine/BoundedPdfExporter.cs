@@ -52,7 +52,7 @@ public static class BoundedPdfExporter
                         token.ThrowIfCancellationRequested();
                         var image = await PdfPreparation.ImportAsync(context, path, compress, token);
                         images.Add(image);
-                        progress?.Report(new DocumentProgress("Подготовка страниц", ++preparedCount, paths.Count));
+                        progress?.Report(new DocumentProgress(DocumentProgress.PreparationPhase, ++preparedCount, paths.Count));
                         token.ThrowIfCancellationRequested();
                     }
                     token.ThrowIfCancellationRequested();
@@ -64,14 +64,14 @@ public static class BoundedPdfExporter
                         new ProgressHandler((current, total) =>
                         {
                             progress?.Report(new DocumentProgress(
-                                "Кодирование страниц",
+                                DocumentProgress.EncodingPhase,
                                 encodedCount + Math.Clamp(current, 0, images.Count),
                                 paths.Count));
                         }, token));
                     // A false result from Export is treated as cancellation.
                     if (!exported) throw new OperationCanceledException(token);
                     encodedCount += images.Count;
-                    progress?.Report(new DocumentProgress("Кодирование страниц", encodedCount, paths.Count));
+                    progress?.Report(new DocumentProgress(DocumentProgress.EncodingPhase, encodedCount, paths.Count));
                     token.ThrowIfCancellationRequested();
                 }
                 finally
@@ -88,7 +88,7 @@ public static class BoundedPdfExporter
                 await ExportBlockAsync(paths, destination);
                 token.ThrowIfCancellationRequested();
                 // A count of 0 of 0 marks the save phase, which has no count.
-                progress?.Report(new DocumentProgress("Сохранение PDF", 0, 0));
+                progress?.Report(new DocumentProgress(DocumentProgress.FinalWritePhase, 0, 0));
             }
             else
             {
@@ -123,7 +123,7 @@ public static class BoundedPdfExporter
                     }
                 }
                 token.ThrowIfCancellationRequested();
-                progress?.Report(new DocumentProgress("Сохранение PDF", 0, 0));
+                progress?.Report(new DocumentProgress(DocumentProgress.FinalWritePhase, 0, 0));
                 token.ThrowIfCancellationRequested();
                 // Passing false leaves the stream open for the Flush below.
                 merged.Save(destination, false);

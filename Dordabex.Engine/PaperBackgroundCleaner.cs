@@ -67,7 +67,7 @@ public static class PaperBackgroundCleaner
         if (w < MinDimension || h < MinDimension || w > MaxDimension || h > MaxDimension || (long)w * h > MaxPixels) return null;
 
         using var src = image.CopyWithPixelFormat(ImagePixelFormat.RGB24);
-        using var srcData_handle = src.Lock(LockMode.ReadOnly, out BitwiseImageData srcData);
+        using var srcLock = src.Lock(LockMode.ReadOnly, out BitwiseImageData srcData);
 
         if (srcData.safePtr == IntPtr.Zero || srcData.bytesPerPixel < 3) return null;
         int bpp = srcData.bytesPerPixel;
@@ -157,7 +157,7 @@ public static class PaperBackgroundCleaner
                 {
                     var sample = samples[i];
                     // Расширенный пропуск: кандидаты с насыщенностью до 30 (покрывает граничные кремовые/желтоватые фоны)
-                    if (sample.Lum >= 170 && sample.Spread <= 30)
+                    if (sample.Lum >= CandidateMinLuminance && sample.Spread <= CandidateMaxChromaSpread)
                     {
                         candidateLumSamples.Add(sample.Lum);
                         candidateRSamples.Add(sample.R);
@@ -169,7 +169,7 @@ public static class PaperBackgroundCleaner
                 int candCount = candidateLumSamples.Count;
                 // A tile counts as paper only when at least 60% of its samples are bright and
                 // low-chroma.
-                if (candCount < 4 || ((float)candCount / count) < 0.6f)
+                if (candCount < 4 || ((float)candCount / count) < RequiredMajorityCoverage)
                 {
                     tileInfos[tx, ty] = TileInfo.NotConfident;
                     continue;
@@ -197,7 +197,7 @@ public static class PaperBackgroundCleaner
                 int medSpread = Math.Max(medR, Math.Max(medG, medB)) - Math.Min(medR, Math.Min(medG, medB));
 
                 // Пороги допуска фоновой вариации: стм <= 10f, разброс <= 25, медиана тайла >= 170
-                if (mad <= 10f && medSpread <= 25 && medY >= 170)
+                if (mad <= MaxTileMad && medSpread <= MaxTileMedianSpread && medY >= CandidateMinLuminance)
                 {
                     tileInfos[tx, ty] = new TileInfo(true, medR, medG, medB, medY);
                     confidentTileCount++;
@@ -236,7 +236,7 @@ public static class PaperBackgroundCleaner
             float vRes = float.IsNormal(image.VerticalResolution) && image.VerticalResolution > 0f ? image.VerticalResolution : 96f;
             dst.SetResolution(hRes, vRes);
 
-            using var dstData_handle = dst.Lock(LockMode.ReadWrite, out BitwiseImageData dstData);
+            using var dstLock = dst.Lock(LockMode.ReadWrite, out BitwiseImageData dstData);
             if (dstData.safePtr == IntPtr.Zero || dstData.bytesPerPixel < 3) return null;
             int dstBpp = dstData.bytesPerPixel;
             long dstLinearBytesLong = (long)w * dstBpp;
@@ -279,7 +279,7 @@ public static class PaperBackgroundCleaner
 
                 // Tile centres sit at 32 + 64*k, so (y - 32)/64 gives the interpolation position:
                 // y 96 lies between tiles 0 and 1 with weight 0.5.
-                float sy = (y - 32f) / 64f;
+                float sy = (y - TileSize / 2f) / TileSize;
                 int ty0 = (int)Math.Floor(sy);
                 int ty1 = ty0 + 1;
                 float wy = sy - ty0;
@@ -295,7 +295,7 @@ public static class PaperBackgroundCleaner
                     // draw on non-confident neighbours, which carry no weight.
                     if (!tileInfos[tileCol, tileRow].IsConfident) continue;
 
-                    float sx = (x - 32f) / 64f;
+                    float sx = (x - TileSize / 2f) / TileSize;
                     int tx0 = (int)Math.Floor(sx);
                     int tx1 = tx0 + 1;
                     float wx = sx - tx0;
@@ -322,7 +322,6 @@ public static class PaperBackgroundCleaner
                     float bR = eR / eW;
                     float bG = eG / eW;
                     float bB = eB / eW;
-                    float bWeight = eW;
 
                     int sPos = x * bpp;
                     int curR = srcRowBuf[sPos + srcData.rOff];
@@ -332,21 +331,21 @@ public static class PaperBackgroundCleaner
 
                     int curSpread = Math.Max(curR, Math.Max(curG, curB)) - Math.Min(curR, Math.Min(curG, curB));
                     // Пиксели с разбросом каналов 9 и выше считаются цветными и не трогаются
-                    if (curSpread >= 9) continue;
+                    if (curSpread >= SaturatedChromaThreshold) continue;
 
                     // Смягчение непрозрачности нейтральной альфы: фулл пропуск при dark spread <= 8, затухание до 9
-                    float grayTolScale = curSpread <= 8 ? 1.0f : (9 - curSpread) / 1.0f;
+                    float grayTolScale = curSpread <= NeutralChromaThreshold ? 1.0f : (SaturatedChromaThreshold - curSpread) / 1.0f;
 
                     // Сила осветления пропорциональна strength и весу уверенных тайлов
-                    float effectiveAlpha = (strength / 100.0f) * bWeight * grayTolScale;
+                    float effectiveAlpha = (strength / 100.0f) * eW * grayTolScale;
                     if (effectiveAlpha <= 0.001f) continue;
 
                     int curY = (curR * 299 + curG * 587 + curB * 114) / 1000;
                     // Тёмные пиксели (текст) не осветляются
-                    if (curY <= 120) continue;
+                    if (curY <= DarkPixelThreshold) continue;
 
                     float bgY = (bR * 299f + bG * 587f + bB * 114f) / 1000f;
-                    if (bgY <= 120f) continue;
+                    if (bgY <= DarkPixelThreshold) continue;
                     // Pixels more than 3 luma above the local background are already lighter and
                     // are skipped.
                     if (curY > (bgY + 3f)) continue;
@@ -356,7 +355,7 @@ public static class PaperBackgroundCleaner
                     {
                         // Between luma 120 and the background the effect fades quadratically: bgY
                         // 220 and curY 170 give 0.5 squared = 0.25.
-                        float sNorm = (float)(curY - 120) / (bgY - 120f);
+                        float sNorm = (curY - DarkPixelThreshold) / (bgY - DarkPixelThreshold);
                         lumNeutralScale = sNorm * sNorm;
                     }
 

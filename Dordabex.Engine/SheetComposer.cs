@@ -50,8 +50,8 @@ public static class SheetComposer
 
         // Page size in pixels at the chosen DPI. At 200 DPI this is round(1653.5) = 1654 by
         // round(2338.6) = 2339, and at 300 DPI it is 2480 by 3508.
-        int destW = (int)Math.Round(210.0 / 25.4 * dpi);
-        int destH = (int)Math.Round(297.0 / 25.4 * dpi);
+        int destW = (int)Math.Round(PageWidthMm / MmPerInch * dpi);
+        int destH = (int)Math.Round(PageHeightMm / MmPerInch * dpi);
 
         if (destW < MinDimension || destH < MinDimension ||
             destW > MaxDimension || destH > MaxDimension ||
