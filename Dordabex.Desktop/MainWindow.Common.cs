@@ -218,7 +218,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Останавливает закрытие во время перетаскивания и предотвращает рассинхронизацию страниц и превью.</summary>
-    private void Closing(object? sender, WindowClosingEventArgs e)
+    private void WindowClosing(object? sender, WindowClosingEventArgs e)
     {
         // Closing during a drag is refused because the page strip and the previews would fall out
         // of sync.
@@ -236,7 +236,7 @@ public sealed partial class MainWindow : Window
         Guard(() => lastSettings.Save("current", ReadSettings()));
     }
 
-    private void Closed(object? sender, EventArgs e)
+    private void WindowClosed(object? sender, EventArgs e)
     {
         // Resources are released only after Closing has allowed the close.
         clipboardBitmap?.Dispose();

@@ -17,8 +17,8 @@ public sealed partial class MainWindow : Window
     {
         internal async Task ArchiveSelectedAsync()
         {
-            DraftCandidate[] value = list.SelectedItems?.OfType<DraftCandidate>().ToArray() ?? Array.Empty<DraftCandidate>();
-            if (value.Length == 0)
+            DraftCandidate[] selected = list.SelectedItems?.OfType<DraftCandidate>().ToArray() ?? Array.Empty<DraftCandidate>();
+            if (selected.Length == 0)
             {
                 feedback.Text = "Выберите документы в списке.";
                 return;
@@ -26,13 +26,13 @@ public sealed partial class MainWindow : Window
 
             // Archiving is all-or-nothing at the selection level: one document that must be kept
             // blocks the whole batch before the confirmation is shown.
-            if (value.Any((DraftCandidate item) => !item.CanArchive))
+            if (selected.Any((DraftCandidate item) => !item.CanArchive))
             {
                 feedback.Text = "В выборе есть документ, который требуется сохранить. Причина указана в списке.";
                 return;
             }
 
-            if (!await ue.Confirm("Перенести в восстановление?", $"Документов: {value.Length}. Все их файлы сохранятся в папке восстановления без автоматического удаления.", dialog))
+            if (!await owner.Confirm("Перенести в восстановление?", $"Документов: {selected.Length}. Все их файлы сохранятся в папке восстановления без автоматического удаления.", dialog))
             {
                 return;
             }
@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
             {
                 // Documents are moved one at a time; on the first failure the loop stops, and the
                 // message reports how many were moved before it.
-                foreach (DraftCandidate item in value)
+                foreach (DraftCandidate item in selected)
                 {
                     await Task.Run(() => DraftCleanup.Archive(root, recovery, active, item.DirectoryPath, DateTimeOffset.UtcNow));
                     archived++;

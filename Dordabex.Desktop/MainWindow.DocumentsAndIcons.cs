@@ -50,7 +50,7 @@ public sealed partial class MainWindow : Window
         // While a move or a cleanup runs, closing is blocked. Otherwise the dialog could close
         // while the background task is still changing folders.
         dialog.Closing += (_, args) => { if (editing) { args.Cancel = true; feedback.Text = "Подождите окончания действия."; } };
-        var drafts = new DraftsDialogContext { list = list, feedback = feedback, ue = this, dialog = dialog, root = root, recovery = recovery, active = active };
+        var drafts = new DraftsDialogContext { list = list, feedback = feedback, owner = this, dialog = dialog, root = root, recovery = recovery, active = active };
         // Moving is refused for the whole selection when one chosen document must stay; the list
         // is read again afterwards.
         var archive = ActionButton("Перенести выбранные", async () =>

@@ -9,7 +9,7 @@ public sealed partial class MainWindow : Window
     {
         public ListBox list = null!;
         public TextBlock feedback = null!;
-        public MainWindow ue = null!;
+        public MainWindow owner = null!;
         public Window dialog = null!;
         public string root = "", recovery = "";
         public string? active;

@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
     /// every captured page is straightened, optionally turned and persisted. Throws if the source
     /// has no feeder or the run reports it was not completed.
     /// </summary>
-    private async Task Import(ScanSettings settings, nint handle, CancellationToken ct)
+    private async Task CaptureManualDuplex(ScanSettings settings, nint handle, CancellationToken ct)
     {
         // Counts scan callbacks so the page handler can tell the second pass (back sides) from the
         // first.
@@ -111,7 +111,7 @@ public sealed partial class MainWindow : Window
         if(TopLevel.GetTopLevel(fullArea) is not null)
             status.Text=fullArea.IsChecked==true?"Для одного листа выбрана вся область сканера.":"Для одного листа выбран заданный формат захвата.";
     }
-    private void ApplyLetterFormat()
+    private void ApplyA4Format()
     {
         const int width=210,height=297;
         fullArea.IsChecked=false;
@@ -274,7 +274,7 @@ public sealed partial class MainWindow : Window
             _=>ThemeVariant.Default
         };
     }
-    private void Theme(object? sender,SelectionChangedEventArgs e)
+    private void ThemeChanged(object? sender,SelectionChangedEventArgs e)
     {
         // The theme is applied even if saving it fails; the list index is cast straight to
         // AppTheme, so their orders must match.

@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
         advanced.Children.Add(capabilityInfo);
         // The A4 region is chosen first and the scan starts only after that finishes, so the scan
         // uses the new region.
-        advanced.Children.Add(ActionButton("Сканировать область A4", async () => { ApplyLetterFormat(); await Scan(); }));
+        advanced.Children.Add(ActionButton("Сканировать область A4", async () => { ApplyA4Format(); await Scan(); }));
         var output = new StackPanel { Spacing = 10 };
         output.Children.Add(Caption("В имени <###> заменяется номером, <D> — датой, <T> — временем. PDF и TIFF объединяют страницы в порядке справа."));
         output.Children.Add(Caption("Каждый отсканированный лист сразу сохраняется отдельным файлом в выбранной папке. Кнопка «Сохранить» собирает документ из страниц справа. Сжатие и поиск по тексту применяются при его сохранении."));
@@ -201,7 +201,7 @@ public sealed partial class MainWindow : Window
             // scaled above 200%.
             var logo = Bitmap.DecodeToWidth(logoStream, 64, BitmapInterpolationMode.HighQuality);
             identity.Children.Add(new Image { Source = logo, Width = 28, Height = 28 });
-            base.Closed += (_, _) => logo.Dispose();
+            Closed += (_, _) => logo.Dispose();
         }
         identity.Children.Add(new TextBlock { Text = "Сканцеляр", FontSize = 20, FontWeight = FontWeight.SemiBold });
         header.Children.Add(identity);
@@ -209,12 +209,12 @@ public sealed partial class MainWindow : Window
         foreach (var action in new[] { IconButton("Новый", "new", NewDocument), IconButton("Открыть", "open", OpenDocument), IconButton("Добавить файлы", "import", Import), IconButton("Распознать", "ocr", Recognize), IconButton("Печать", "print", Print, iconOnly: false), IconButton("Копия: сканировать и напечатать", "copy", Copy, iconOnly: false) })
         { action.Classes.Add("toolbar"); actions.Children.Add(action); }
         var printLayout = new MenuFlyout();
-        var densePrint = new Avalonia.Controls.MenuItem { Header = "Две стороны на A4 · Pro" };
+        var composeSheet = new Avalonia.Controls.MenuItem { Header = "Две стороны на A4 · Pro" };
         // Both handlers report their own errors, because the menu Click handler is synchronous.
-        densePrint.Click += ComposeIdentityClicked;
-        var nupFile = new Avalonia.Controls.MenuItem { Header = "Разделить на PDF · Pro" };
-        nupFile.Click += ExportBatchByN_Click;
-        printLayout.Items.Add(densePrint); printLayout.Items.Add(nupFile);
+        composeSheet.Click += ComposeIdentityClicked;
+        var splitIntoPdfs = new Avalonia.Controls.MenuItem { Header = "Разделить на PDF · Pro" };
+        splitIntoPdfs.Click += ExportBatchByN_Click;
+        printLayout.Items.Add(composeSheet); printLayout.Items.Add(splitIntoPdfs);
         // The button's own action does nothing; the two layout commands are reached only through
         // its flyout.
         var layoutButton = IconButton("Документы", "layout", () => { }, iconOnly: false);
@@ -237,7 +237,7 @@ public sealed partial class MainWindow : Window
         // The current theme is applied once before the change handler is attached, so the initial
         // assignment above is not saved again.
         ApplyTheme();
-        themes.SelectionChanged += Theme;
+        themes.SelectionChanged += ThemeChanged;
         secondary.Children.Add(themes);
         Grid.SetColumn(secondary, 2); header.Children.Add(secondary);
 

@@ -87,9 +87,9 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
         if (!await PrepareCapture(settings)) return;
         if (!await Confirm("Две стороны — первый проход", "Положите листы в автоподатчик лицевыми сторонами в порядке чтения, например 1 → 2 → 3. После первого прохода переложите их оборотами по подсказке. Каждый лист сразу сохраняется отдельным файлом, включая пустые стороны. После двух проходов можно собрать документ кнопкой «Сохранить».")) return;
         nint handle = TryGetPlatformHandle()?.Handle ?? nint.Zero;
-        // Import runs both feeder passes through ManualDuplexCapture, saving every page as it
+        // CaptureManualDuplex runs both feeder passes through ManualDuplexCapture, saving every page as it
         // arrives, and interleaves fronts and backs once both passes are in.
-        if (await Run("Сканируем лицевые стороны…", token => Import(settings, handle, token), DiagnosticOperation.Scan))
+        if (await Run("Сканируем лицевые стороны…", token => CaptureManualDuplex(settings, handle, token), DiagnosticOperation.Scan))
             status.Text = "Обе стороны соединены: лицо → оборот каждого листа. Отдельные файлы уже в папке. Можно собрать документ.";
     }
 
@@ -385,11 +385,11 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
     private string ValidatePageFilePath(Guid id, bool opening = false)
     {
         if (document is null) throw new InvalidOperationException("Сессия документа не загружена.");
-        var r = capturedFiles.GetSavedPath(id);
-        var path = !opening ? r ?? document.GetCurrentPath(id) : capturedFiles.GetOpenPath(id);
+        var saved = capturedFiles.GetSavedPath(id);
+        var path = !opening ? saved ?? document.GetCurrentPath(id) : capturedFiles.GetOpenPath(id);
         // A path equal to the saved path is returned as is, without the extension and existence
         // checks below.
-        if (r == path) return path;
+        if (saved == path) return path;
         var ext = Path.GetExtension(path);
         // Only extensions listed in AllowedImageExtensions are opened; an empty extension is
         // rejected as well.

@@ -145,7 +145,7 @@ public sealed partial class MainWindow : Window
             dialog!.Close(true);
         };
 
-        var btnsWithExport = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Right, Children = { cancelBtn, exportBtn } };
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Right, Children = { cancelBtn, exportBtn } };
         var panel = new StackPanel { Spacing = 12, Margin = new Thickness(8) };
         panel.Children.Add(new TextBlock { Text = $"Всего листов: {frozenPageIds.Length}", FontSize = 14, FontWeight = FontWeight.Bold });
         panel.Children.Add(new TextBlock { Text = "Листов в одном файле (2 — двойные разворотные справки):", FontSize = 12 });
@@ -153,7 +153,7 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(errorText);
         panel.Children.Add(new TextBlock { Text = "Файлы, которые будут созданы:", FontSize = 12, Margin = new Thickness(0, 4, 0, 4) });
         panel.Children.Add(previewBox);
-        panel.Children.Add(btnsWithExport);
+        panel.Children.Add(buttons);
 
         dialog = new Window
         {
@@ -207,8 +207,8 @@ public sealed partial class MainWindow : Window
         }
 
         // Продвигаем общий счётчик и сохраняем настройки для следующего скана.
-        if (counter.Value is { } cc && cc < counter.Maximum)
-            counter.Value = cc + 1;
+        if (counter.Value is { } number && number < counter.Maximum)
+            counter.Value = number + 1;
         // The settings are saved from the current form, which now includes the advanced counter.
         lastSettings.Save("current", ReadSettings());
 

@@ -96,8 +96,8 @@ public sealed partial class MainWindow : Window
         counter.Classes.Add("export-number");
         Content = BuildWorkspace(out activeSurface);
 
-        base.Closing += Closing;
-        base.Closed += Closed;
+        Closing += WindowClosing;
+        Closed += WindowClosed;
         status.PropertyChanged += ShortenStatus;
         statusDetails.Click += OpenStatusDetails;
         cancel.Click += Stop;

@@ -124,13 +124,13 @@ public sealed partial class MainWindow : Window
 
     private static string DraftName(DraftCandidate candidate)
     {
-        var area = candidate.CanArchive ? "Полный архив" : "Неполный архив";
+        var completeness = candidate.CanArchive ? "Полный архив" : "Неполный архив";
         // Times are stored as UTC and shown in the local zone using the culture's short date and
         // time pattern.
         var time = candidate.ModifiedAt.ToLocalTime().ToString("g");
-        var status = $"{candidate.Bytes / 1_048_576.0:N1} МБ";
-        var read = candidate.Reason is null ? "" : $", {candidate.Reason}";
-        return $"{candidate.Name} — {area}, {status}{read}, {time}";
+        var size = $"{candidate.Bytes / 1_048_576.0:N1} МБ";
+        var reason = candidate.Reason is null ? "" : $", {candidate.Reason}";
+        return $"{candidate.Name} — {completeness}, {size}{reason}, {time}";
     }
 
     public System.Threading.Tasks.Task Recovery(string root, string? recovery, string active)

@@ -405,13 +405,13 @@ public static class DraftCleanup
             if (!File.Exists(entry.Path))
                 return (false, $"Внешний сохраненный файл не существует: {entry.Path}");
 
-            var ext = new FileInfo(entry.Path);
+            var external = new FileInfo(entry.Path);
             // Hierarchical reparse symlink checks
-            if ((ext.Attributes & FileAttributes.ReparsePoint) != 0)
+            if ((external.Attributes & FileAttributes.ReparsePoint) != 0)
                 return (false, $"Внешний сохраненный файл является ссылкой: {entry.Path}");
 
             // A zero-length external file is rejected even when its hash would match the journal.
-            if (ext.Length == 0)
+            if (external.Length == 0)
                 return (false, $"Внешний сохраненный файл пуст: {entry.Path}");
 
             if (HasReparseHierarchy(Path.GetDirectoryName(entry.Path)!))
@@ -532,10 +532,10 @@ public static class DraftCleanup
         var ext = Path.GetExtension(fileName);
         if (!KnownImageExtensions.Contains(ext)) return false;
 
-        var lowerName = Path.GetFileNameWithoutExtension(fileName);
+        var baseName = Path.GetFileNameWithoutExtension(fileName);
         // Session images must be named as an N-format GUID with an image extension. Any other file
         // name blocks eligibility.
-        return lowerName.Length == 32 && Guid.TryParseExact(lowerName, "N", out var g) && g != Guid.Empty;
+        return baseName.Length == 32 && Guid.TryParseExact(baseName, "N", out var g) && g != Guid.Empty;
     }
 
     private static void CheckDirectoryReparse(string dirPath)

@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Text.Json;
 using System.Collections.Generic;
-using Dordabex.Engine;
 
 namespace Dordabex.Engine;
 

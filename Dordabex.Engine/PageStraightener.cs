@@ -68,9 +68,9 @@ public static class PageStraightener
         var pointsX = new List<float>(Math.Min(estSamples, MaxDimension));
         var pointsY = new List<float>(Math.Min(estSamples, MaxDimension));
 
-        using (var gray8 = image.CopyWithPixelFormat(ImagePixelFormat.RGB24))
+        using (var rgb = image.CopyWithPixelFormat(ImagePixelFormat.RGB24))
         {
-            using var imgData = gray8.Lock(LockMode.ReadOnly, out BitwiseImageData pixels);
+            using var imgData = rgb.Lock(LockMode.ReadOnly, out BitwiseImageData pixels);
             // Any unexpected buffer layout makes detection give up with null instead of reading
             // outside the locked memory.
             if (pixels.safePtr == IntPtr.Zero || pixels.bytesPerPixel < 3) return null;

@@ -92,15 +92,15 @@ internal class Program
                     Device = new ScanDevice(Driver.Twain, deviceName, deviceName)
                 };
                 cancelTokenSource.Token.ThrowIfCancellationRequested();
-                var c = await controller.GetCaps(captureOpts, cancelTokenSource.Token);
+                var caps = await controller.GetCaps(captureOpts, cancelTokenSource.Token);
                 cancelTokenSource.Token.ThrowIfCancellationRequested();
                 // Missing capabilities give null flags and an empty dpi array, not an error.
                 Console.WriteLine(JsonSerializer.Serialize(new
                 {
-                    flatbed = c?.PaperSourceCaps?.SupportsFlatbed,
-                    feeder = c?.PaperSourceCaps?.SupportsFeeder,
-                    duplex = c?.PaperSourceCaps?.SupportsDuplex,
-                    dpi = c?.FlatbedCaps?.DpiCaps?.Values?.ToArray() ?? []
+                    flatbed = caps?.PaperSourceCaps?.SupportsFlatbed,
+                    feeder = caps?.PaperSourceCaps?.SupportsFeeder,
+                    duplex = caps?.PaperSourceCaps?.SupportsDuplex,
+                    dpi = caps?.FlatbedCaps?.DpiCaps?.Values?.ToArray() ?? []
                 }));
                 Console.Out.Flush();
                 return 0;
@@ -225,9 +225,9 @@ namespace Dordabex.Scanning
             ArgumentNullException.ThrowIfNull(settings);
             // This condition must match the one in Apply. Otherwise Apply gets no capabilities and
             // always throws.
-            var useSoftwareUi = !options.UseNativeUI && settings.CaptureFullArea && options.PaperSource == PaperSource.Flatbed;
+            var needsDriverArea = !options.UseNativeUI && settings.CaptureFullArea && options.PaperSource == PaperSource.Flatbed;
             ScanCaps? caps = null;
-            if (useSoftwareUi)
+            if (needsDriverArea)
             {
                 ArgumentNullException.ThrowIfNull(controller);
                 try
