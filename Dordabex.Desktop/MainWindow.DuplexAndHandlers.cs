@@ -173,11 +173,6 @@ public sealed partial class MainWindow : Window
         await CleanPaperSelected();
     }
 
-    private Task CleanSelectedPageImage()
-    {
-        return CleanPaperSelected();
-    }
-
     private Task GraySelectedPageImage()
     {
         return Edit(PageEdit.Grayscale);
@@ -258,8 +253,6 @@ public sealed partial class MainWindow : Window
         if(page is not null) ShowPage(page);
         UpdateDocumentActions();UpdateExportSummary();
     }
-    private void MoveLeft()=>Move(-1);
-    private void MoveRight()=>Move(1);
     private async void ComposeIdentityClicked(object? sender,RoutedEventArgs e)
     {
         try{await ComposeIdentity();}

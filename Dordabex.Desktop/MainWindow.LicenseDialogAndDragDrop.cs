@@ -261,7 +261,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
 
     private void HandlePagesDragOver(object? sender, DragEventArgs e)
     {
-        if (!TryGetValidPayload(e, out var payload))
+        if (!TryGetValidPayload(e, out _))
         {
             e.DragEffects = DragDropEffects.None;
             ClearDropIndicators();
