@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
-using Avalonia.Input;
 using Dordabex.Core;
 using Dordabex.Engine;
 
@@ -61,83 +60,8 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class RecentDialogContext
-    {
-        public string root;
-        public ListBox list;
-        public Window dialog;
-        public Button open;
-        public MainWindow owner;
-
-        internal IReadOnlyList<RecentDocument> LoadRecent()
-        {
-            return RecentDocuments.List(root, 15);
-        }
-
-        internal void OpenSelected()
-        {
-            RecentDocument recentDocument = list.SelectedItem as RecentDocument;
-            // Entries with a warning can be selected but are never opened, whether by button or
-            // double tap.
-            if (recentDocument != null && recentDocument.Warning == null)
-            {
-                dialog.Close(recentDocument.DirectoryPath);
-            }
-        }
-
-        internal void UpdateOpenButton()
-        {
-            open.IsEnabled = list.SelectedItem is RecentDocument { Warning: null };
-        }
-
-        internal void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
-        {
-            UpdateOpenButton();
-        }
-
-        internal void OnDoubleTapped(object sender, TappedEventArgs e)
-        {
-            if (open.IsEnabled && list.SelectedItem is RecentDocument recentDocument)
-            {
-                dialog.Close(recentDocument.DirectoryPath);
-            }
-        }
-
-        internal async Task LoadAllAsync()
-        {
-            ListBox obj = list;
-            IReadOnlyList<RecentDocument> items = await Task.Run(() => RecentDocuments.List(root, 10000));
-            obj.ItemsSource = items;
-            // Selects the first entry when there is one; -1 clears the selection on an empty list.
-            list.SelectedIndex = ((list.ItemCount > 0) ? 0 : (-1));
-        }
-
-        internal void Browse()
-        {
-            // The "browse" result tells the caller to show a folder picker instead of opening a
-            // path.
-            dialog.Close("browse");
-        }
-
-        internal async Task ManageDraftsAsync()
-        {
-            // This dialog is closed before the drafts dialog opens, so the two are never shown
-            // together.
-            dialog.Close();
-            await owner.ManageDrafts();
-        }
-
-        internal void Cancel()
-        {
-            dialog.Close();
-        }
-    }
-
     private sealed class SheetCaptureContext
     {
-        public HashSet<Guid> selectedSet;
-        public CheckBox autoCropBox;
-        public RadioButton rbFlatbed;
         public MainWindow owner;
         public bool autoCropEnabled;
         public string firstPath;
@@ -148,42 +72,10 @@ public sealed partial class MainWindow : Window
         public double marginMm;
         public double gapMm;
         public AcquiredPage composedPage;
-        public Window previewDialog;
-
-        internal bool IsSelected(DocumentPage p)
-        {
-            return selectedSet.Contains(p.Id);
-        }
-
-        internal void UpdateAutoCrop()
-        {
-            // Auto-crop can only be toggled for flatbed scans.
-            autoCropBox.IsEnabled = rbFlatbed.IsChecked == true;
-        }
-
-        internal void OnFlatbedChecked(object sender, Avalonia.Interactivity.RoutedEventArgs e)
-        {
-            UpdateAutoCrop();
-        }
-
-        internal void OnFlatbedUnchecked(object sender, Avalonia.Interactivity.RoutedEventArgs e)
-        {
-            UpdateAutoCrop();
-        }
 
         internal async Task ComposeAsync(CancellationToken ct)
         {
             composedPage = await owner.engine.ComposeSheetAsync(firstPath, secondPath, isHorizontal, reduceToFit, targetDpi, marginMm, gapMm, ct);
-        }
-
-        internal void Accept()
-        {
-            previewDialog.Close(true);
-        }
-
-        internal void Reject()
-        {
-            previewDialog.Close(false);
         }
     }
 
@@ -310,19 +202,5 @@ public sealed partial class MainWindow : Window
             DocumentPage documentPage = capture.owner.document.AddFromFile(capture.composedPage.Path, "Копия удостоверения", capture.composedPage.Width, capture.composedPage.Height, capture.composedPage.DpiX, capture.composedPage.DpiY);
             await capture.owner.PersistCapturedPage(documentPage.Id, addSettings);
         }
-    }
-
-    private sealed partial class DuplexScanContext
-    {
-        public MainWindow owner;
-        public ScanSettings settings;
-        public int pass;
-        public IntPtr handle;
-        public bool rotateBacks;
-        public bool captured;
-        public Func<CancellationToken, IAsyncEnumerable<AcquiredPage>> acquire;
-        public Action<bool> setBusy;
-        public Func<int, CancellationToken, Task<bool?>> promptNextSide;
-        public Func<Guid, Task> afterCommit;
     }
 }
