@@ -40,9 +40,9 @@ public static class SheetComposer
             throw new ArgumentOutOfRangeException(nameof(dpi), $"Значение DPI должно быть в диапазоне от {MinDpi} до {MaxDpi}.");
         // A margin of 105 mm is half the page width, so it is accepted here but leaves zero width
         // and is rejected further down.
-        if (double.IsNaN(marginMm) || double.IsInfinity(marginMm) || marginMm < 0 || marginMm > 105)
+        if (double.IsNaN(marginMm) || double.IsInfinity(marginMm) || marginMm < 0 || marginMm > PageWidthMm / 2)
             throw new ArgumentOutOfRangeException(nameof(marginMm), "Поля должны быть конечным неотрицательным числом в допустимых пределах.");
-        if (double.IsNaN(gapMm) || double.IsInfinity(gapMm) || gapMm < 0 || gapMm > 297)
+        if (double.IsNaN(gapMm) || double.IsInfinity(gapMm) || gapMm < 0 || gapMm > PageHeightMm)
             throw new ArgumentOutOfRangeException(nameof(gapMm), "Промежуток должен быть конечным неотрицательным числом в допустимых пределах.");
 
         ValidateSourceDimensionsAndDpi(first, nameof(first));
